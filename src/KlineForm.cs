@@ -587,7 +587,7 @@ public sealed class KlineForm : BufferedDialog
         }
     }
 
-    private static bool HasMarketDepth(Quote quote) => quote != null && !SymbolNormalizer.IsGold(quote.Symbol)
+    internal static bool HasMarketDepth(Quote quote) => quote != null && !SymbolNormalizer.IsGold(quote.Symbol)
         && quote.Bids != null && quote.Bids.Any(x => x.Price > 0);
     private static string FormatPrice(string symbol, decimal price)
     {

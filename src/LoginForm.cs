@@ -153,15 +153,20 @@ namespace AStockFloatWatch
                 zone.MouseMove += (s, e) => { if (_dragging) Location = new Point(Cursor.Position.X - _dragOffset.X, Cursor.Position.Y - _dragOffset.Y); };
                 zone.MouseUp += (s, e) => _dragging = false;
             }
-            DpiChanged += (s, e) => { LayoutLogin(); UpdateWindowShape(); };
+            // DpiChanged and DeviceDpi are reached by reflection, so a runtime without them (Mono)
+            // still runs this form at 96 DPI with no event.
+            var dpiChanged = typeof(Form).GetEvent("DpiChanged");
+            if (dpiChanged != null) dpiChanged.AddEventHandler(this, Delegate.CreateDelegate(dpiChanged.EventHandlerType, this, typeof(LoginForm).GetMethod(nameof(OnDpiChanged), System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)));
             ApplyMode();
         }
         private int S(int value)
         {
             // Scales design pixels from 96 DPI and never shrinks below them. At 144 DPI the factor
             // is 1.5, so S(384) = 576.
-            return (int)Math.Round(value * Math.Max(1F, DeviceDpi / 96F));
+            return (int)Math.Round(value * Math.Max(1F, (DeviceDpiProperty == null ? 96 : (int)DeviceDpiProperty.GetValue(this)) / 96F));
         }
+        private static readonly System.Reflection.PropertyInfo DeviceDpiProperty = typeof(Control).GetProperty("DeviceDpi");
+        private void OnDpiChanged(object sender, EventArgs e) { LayoutLogin(); UpdateWindowShape(); }
         private void Place(Control c, int x, int y, int w, int h)
         {
             c.SetBounds(S(x), S(y), S(w), S(h));

@@ -275,7 +275,7 @@ namespace AStockFloatWatch
             _checkingOrder = true;
             try
             {
-                AuthOrderStatusResponse status = await _api.GetOrderStatusAsync(_state.token, _state.deviceId, _lastOrderId);
+                OrderStatusResponse status = await _api.GetOrderStatusAsync(_state.token, _state.deviceId, _lastOrderId);
                 // A missing order object is treated as pending, so polling continues rather than
                 // activating.
                 if (!string.Equals(status.order != null ? status.order.status : "pending", "paid", StringComparison.OrdinalIgnoreCase))
