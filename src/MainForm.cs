@@ -161,6 +161,8 @@ namespace AStockFloatWatch
             int width = _settings.window == null ? DefaultWindowWidth : _settings.window.width;
             width = Math.Max(MinWindowWidth, width);
             int height = CalculateHeight();
+            // Manual placement, or the default start position would replace the saved one.
+            StartPosition = FormStartPosition.Manual;
             Bounds = new Rectangle(_settings.window.x, _settings.window.y, width, height);
 
             // If the saved position is entirely off every screen (for example a monitor was
