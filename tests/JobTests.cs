@@ -1,0 +1,411 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using static AStockFloatWatch.Tests.Ui;
+
+namespace AStockFloatWatch.Tests
+{
+    /// <summary>One test per job, through the program's own classes as the program joins them.</summary>
+    public class JobTests
+    {
+        private static AuthLocalState NewState() { var state = new AuthStore().LoadState(); state.token = null; return state; }
+
+        /// <summary>A local list that no account owns yet, so a new account takes it as its first upload.</summary>
+        private static void SetWatchlist(params string[] symbols) { var store = new ConfigStore(); store.SaveWatchlist(new WatchlistConfig { symbols = symbols.ToList() }); store.SaveWatchlistOwner(0); }
+
+        /// <summary>Starts the floating window behind an active session, as Program.Main does.</summary>
+        private static (AuthenticatedApplicationContext context, MainForm form, AuthApiClient api, AuthLocalState state) Float(Ui ui, params string[] symbols)
+        {
+            SetWatchlist(symbols);
+            var api = World.Api(); var state = NewState(); var store = new AuthStore();
+            AuthSessionResponse session = World.SignUp(api, state, true, "float-password-1");
+            var context = ui.Do(() => new AuthenticatedApplicationContext(api, store, state, session));
+            var form = (MainForm)context.MainForm;
+            return (context, form, api, state);
+        }
+
+        private static List<Quote> Rows(Ui ui, MainForm form) { return ui.Do(() => Field<List<Quote>>(form, "_rows").ToList()); }
+
+        [Fact]
+        public void Start_validates_a_stored_session_else_shows_the_login()
+        {
+            var api = World.Api(); var state = NewState(); var store = new AuthStore();
+            store.SaveSession(state, World.SignUp(api, state, true));
+            MethodInfo main = typeof(AuthStore).Assembly.EntryPoint;
+            using (var ui = Ui.Open())
+            {
+                bool ended = false;
+                ui.Post(() => { main.Invoke(null, null); ended = true; });
+                MainForm shown = null;
+                WaitFor(() => (shown = ui.Do(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault())) != null, "the floating window");
+                ui.Do(shown.ExitForAuthentication);
+                WaitFor(() => ended, "the program to end");
+                // A token that the server no longer knows is cleared and the login opens.
+                store.SaveSession(state, new AuthSessionResponse { token = "stale", phoneMasked = "x" });
+                ended = false;
+                ui.Post(() => { main.Invoke(null, null); ended = true; });
+                LoginForm login = null;
+                WaitFor(() => (login = ui.Do(() => Application.OpenForms.OfType<LoginForm>().FirstOrDefault())) != null, "the login");
+                Assert.Null(new AuthStore().LoadState().token);
+                ui.Do(login.Close);
+                WaitFor(() => ended, "the program to end");
+            }
+        }
+
+        private static LoginForm ShowLogin(Ui ui) { return ui.Do(() => { var form = new LoginForm(World.Api(), NewState()); form.Show(); return form; }); }
+        private static void Type(Ui ui, object form, string field, string text) { ui.Do(() => Field<TextBox>(form, field).Text = text); }
+        private static string Message(Ui ui, LoginForm form) { return ui.Do(() => Field<Label>(form, "_messageLabel").Text); }
+        private static void Click(Ui ui, object form, string field) { ui.Do(() => Field<Button>(form, field).PerformClick()); }
+        private static void ClickLink(Ui ui, object form, string field) { ui.Do(() => { var link = Field<LinkLabel>(form, field); Call(link, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0])); }); }
+
+        [Fact]
+        public void Password_login_opens_a_session_and_a_wrong_password_shows_the_servers_message()
+        {
+            var api = World.Api(); var state = NewState();
+            AuthSessionResponse registered = World.SignUp(api, state, false, "correct-horse-1");
+            string phone = World.LastPhone;
+            using (var ui = Ui.Open())
+            {
+                LoginForm form = ShowLogin(ui);
+                Type(ui, form, "_phoneBox", phone); Type(ui, form, "_codeBox", "wrong-password-1");
+                Click(ui, form, "_loginButton");
+                WaitFor(() => Message(ui, form) == "手机号或密码错误。", "the server's message");
+                Type(ui, form, "_codeBox", "correct-horse-1");
+                Click(ui, form, "_loginButton");
+                WaitFor(() => form.Session != null, "the session");
+                Assert.Equal(registered.phoneMasked, form.Session.phoneMasked);
+            }
+        }
+
+        [Fact]
+        public void Sms_code_request_fills_the_code_and_counts_down()
+        {
+            using (var ui = Ui.Open())
+            {
+                LoginForm form = ShowLogin(ui);
+                ui.Do(() => Field<RadioButton>(form, "_smsMode").Checked = true);
+                Type(ui, form, "_phoneBox", "1380013800");
+                Click(ui, form, "_sendButton");
+                Assert.Equal("请输入正确的11位手机号。", Message(ui, form));
+                Type(ui, form, "_phoneBox", World.NewPhone());
+                Click(ui, form, "_sendButton");
+                WaitFor(() => ui.Do(() => Field<TextBox>(form, "_codeBox").Text).Length == 6, "the filled code");
+                Assert.Matches("^\\d+ 秒后重试$", ui.Do(() => Field<Button>(form, "_sendButton").Text));
+                Assert.False(ui.Do(() => Field<Button>(form, "_sendButton").Enabled));
+            }
+        }
+
+        private static AuthSessionResponse SmsLogin(Ui ui, string phone, string password, bool reset)
+        {
+            LoginForm form = ShowLogin(ui);
+            if (reset) ClickLink(ui, form, "_resetLink"); else ui.Do(() => Field<RadioButton>(form, "_smsMode").Checked = true);
+            Type(ui, form, "_phoneBox", phone);
+            Click(ui, form, "_sendButton");
+            WaitFor(() => ui.Do(() => Field<TextBox>(form, "_codeBox").Text).Length == 6, "the filled code");
+            if (password != null)
+            {
+                if (!reset) ClickLink(ui, form, "_passwordOptionsLink");
+                Type(ui, form, "_newPassword", password); Type(ui, form, "_confirmPassword", password);
+            }
+            Click(ui, form, "_loginButton");
+            WaitFor(() => form.Session != null, "the session");
+            return form.Session;
+        }
+
+        [Fact]
+        public void Sms_login_registers_with_an_optional_password_and_resets_it()
+        {
+            string phone = World.NewPhone();
+            var api = World.Api();
+            using (var ui = Ui.Open())
+            {
+                AuthSessionResponse session = SmsLogin(ui, phone, "first-password-1", false);
+                Assert.False(session.entitlement.active);
+                Assert.NotNull(api.PasswordLoginAsync(phone, "first-password-1", "d").Result.token);
+                SmsLogin(ui, phone, "second-password-2", true);
+            }
+            Assert.NotNull(api.PasswordLoginAsync(phone, "second-password-2", "d").Result.token);
+            var old = Assert.Throws<AggregateException>(() => api.PasswordLoginAsync(phone, "first-password-1", "d").Result);
+            Assert.Equal(401, ((AuthApiException)old.InnerException).StatusCode);
+        }
+
+        [Fact]
+        public void Membership_orders_a_plan_stays_pending_on_refresh_and_opens_once_paid()
+        {
+            var api = World.Api(); var state = NewState();
+            AuthSessionResponse session = World.SignUp(api, state, false);
+            using (var ui = Ui.Open())
+            {
+                var form = ui.Do(() => { var f = new MembershipForm(api, new AuthStore().LoadConfiguration(), state, session); f.Show(); return f; });
+                Assert.Equal("未开通会员，请选择套餐", ui.Do(() => Field<Label>(form, "_statusLabel").Text));
+                Click(ui, form, "_yearlyButton");
+                WaitFor(() => ui.Do(() => Field<Label>(form, "_orderLabel").Text).Contains("金额 39 元"), "the order");
+                string orderId = ui.Do(() => Field<string>(form, "_lastOrderId"));
+                Assert.StartsWith("https://openapi.alipay.com/gateway.do", ui.Do(() => Field<string>(form, "_checkoutUrl")));
+                ui.Post(() => Click(ui, form, "_refreshButton"));
+                Assert.Contains("等待付款", ui.Answer(DialogResult.OK));
+                Assert.Contains("暂未查询到已生效的会员", ui.Answer(DialogResult.OK));
+                World.Server.MarkOrderPaid(orderId);
+                Assert.Contains("会员已开通", ui.Answer(DialogResult.OK));
+                WaitFor(() => form.IsDisposed, "the dialog to close");
+                Assert.True(form.Session.entitlement.active);
+            }
+        }
+
+        [Fact]
+        public void Floating_window_shows_quotes_by_change_previews_indexes_breadth_and_the_hover_chart()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000", "sz000001", "sh510300", "hf_xau", "sh999999");
+                WaitFor(() => ui.Do(() => Field<Dictionary<string, IntradayData>>(form, "_previews").Count) == 4, "the mini charts");
+                List<Quote> rows = Rows(ui, form);
+                Assert.Equal(new[] { "sh600000", "sz000001", "sh510300", "hf_xau", "sh999999" }.OrderBy(s => s), rows.Select(q => q.Symbol).OrderBy(s => s));
+                Assert.Equal("暂无行情", rows.Last().Error);
+                Assert.Equal(rows.Take(4).Select(q => q.Percent).OrderByDescending(p => p), rows.Take(4).Select(q => q.Percent));
+                Assert.All(ui.Do(() => Field<List<Quote>>(form, "_marketIndexes")), q => Assert.False(q.IsError));
+                WaitFor(() => ui.Do(() => Field<MarketBreadth>(form, "_marketBreadth").IsValid), "the breadth");
+                Assert.Equal(8, ui.Do(() => { var b = Field<MarketBreadth>(form, "_marketBreadth"); return b.UpCount + b.DownCount + b.FlatCount; }));
+                // Resting on a mini chart opens the detail chart beside the window.
+                ui.Do(() => { form.Show(); typeof(MainForm).GetField("_hoverKlineIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0); Call(form, "ShowHoverKlinePreview"); });
+                Assert.Equal(rows[0].Symbol, ui.Do(() => Field<string>(form, "_hoverKlineSymbol")));
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Search_finds_names_and_codes_and_offers_a_typed_code()
+        {
+            using (var ui = Ui.Open())
+            {
+                var dialog = ui.Do(() => { var d = new SearchDialog(); d.Show(); return d; });
+                Func<List<SearchResult>> results = () => ui.Do(() => Field<ListView>(dialog, "_results").Items.Cast<ListViewItem>().Select(i => (SearchResult)i.Tag).ToList());
+                Type(ui, dialog, "_keyword", "平安");
+                Click(ui, dialog, "_search");
+                WaitFor(() => results().Count == 2, "the name hits");
+                Assert.Equal(new[] { "sh601318", "sz000001" }, results().Select(r => r.Symbol).OrderBy(s => s));
+                Type(ui, dialog, "_keyword", "159915");
+                Click(ui, dialog, "_search");
+                WaitFor(() => results().Any(r => r.Name == "创业板ETF"), "the code hit");
+                Type(ui, dialog, "_keyword", "600999");
+                Click(ui, dialog, "_search");
+                WaitFor(() => results().Any(r => r.Symbol == "sh600999"), "the typed code");
+                Assert.Equal("直接添加 sh600999", results()[0].Name);
+                Click(ui, dialog, "_add");
+                Assert.Equal("sh600999", dialog.SelectedSymbol);
+            }
+        }
+
+        [Fact]
+        public void Removing_the_selected_symbol_drops_it_locally_and_on_the_account()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000", "sz000001");
+                WaitFor(() => Rows(ui, form).Count(q => !q.IsError) == 2, "the rows");
+                WaitFor(() => api.GetWatchlistAsync(state.token, state.deviceId).Result.symbols.Count == 2, "the first upload");
+                int index = Rows(ui, form).FindIndex(q => q.Symbol == "sz000001");
+                ui.Do(() => typeof(MainForm).GetField("_selectedIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, index));
+                ui.Post(() => Call(form, "RemoveSelected"));
+                Assert.Contains("平安银行", ui.Answer(DialogResult.Yes));
+                WaitFor(() => api.GetWatchlistAsync(state.token, state.deviceId).Result.symbols.SequenceEqual(new[] { "sh600000" }), "the account's list");
+                Assert.Equal(new[] { "sh600000" }, new ConfigStore().LoadWatchlist().symbols);
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Watchlist_sync_uploads_first_pulls_changes_and_replays_edits_over_a_conflict()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000");
+                WaitFor(() => api.GetWatchlistAsync(state.token, state.deviceId).Result.symbols.SequenceEqual(new[] { "sh600000" }), "the first upload");
+                // Another device adds a stock: the next pull brings it in.
+                SyncedWatchlist remote = api.GetWatchlistAsync(state.token, state.deviceId).Result;
+                api.PutWatchlistAsync(state.token, state.deviceId, remote.revision, new List<string> { "sh600000", "sz000858" }).Wait();
+                ui.Do(() => form.RefreshSyncedWatchlistAsync()).Wait();
+                Assert.Contains("sz000858", new ConfigStore().LoadWatchlist().symbols);
+                // A local edit based on an old revision is replayed onto the newer list.
+                remote = api.GetWatchlistAsync(state.token, state.deviceId).Result;
+                api.PutWatchlistAsync(state.token, state.deviceId, remote.revision, new List<string> { "sh600000", "sz000858", "sh601318" }).Wait();
+                ui.Do(() => { Field<Dictionary<string, bool>>(form, "_pendingWatchOps")["sz000001"] = true; return (System.Threading.Tasks.Task)Call(form, "UploadSyncedWatchlistAsync"); }).Wait();
+                Assert.Equal(new[] { "sh600000", "sz000858", "sh601318", "sz000001" }, api.GetWatchlistAsync(state.token, state.deviceId).Result.symbols);
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Detail_window_shows_quote_book_intraday_candles_and_a_chosen_days_minutes()
+        {
+            using (var ui = Ui.Open())
+            {
+                var form = ui.Do(() => { var f = new KlineForm("sh600000", "浦发银行"); f.Show(); return f; });
+                WaitFor(() => ui.Do(() => Field<IntradayPanel>(form, "_intradayChart").Data) != null, "the intraday chart");
+                Quote quote = ui.Do(() => Field<OrderBookPanel>(form, "_orderBook").Quote);
+                Assert.Equal(5, quote.Asks.Count(a => a.Price > quote.Price));
+                Assert.Equal(quote.Price.ToString("0.00"), ui.Do(() => Field<Label>(form, "_priceLabel").Text));
+                ui.Do(() => { Field<ComboBox>(form, "_period").SelectedIndex = 0; Field<ComboBox>(form, "_mode").SelectedIndex = 1; });
+                KlinePanel chart = ui.Do(() => Field<KlinePanel>(form, "_klineChart"));
+                WaitFor(() => ui.Do(() => chart.Candles.Count) == 30, "30 daily candles");
+                ui.Do(() => Field<ComboBox>(form, "_mode").SelectedIndex = 3);
+                ui.Do(() => Field<ComboBox>(form, "_period").SelectedIndex = 2);
+                WaitFor(() => ui.Do(() => chart.Candles.Count) == 120 && ui.Do(() => chart.Candles[1].Date.Month != chart.Candles[0].Date.Month), "120 monthly candles");
+                ui.Do(() => Field<ComboBox>(form, "_mode").SelectedIndex = 1);
+                WaitFor(() => ui.Do(() => chart.Candles.Count) == 120 && ui.Do(() => (chart.Candles[1].Date - chart.Candles[0].Date).TotalDays < 5), "120 daily candles");
+                Candle day = ui.Do(() => chart.Candles[100]);
+                ui.Do(() => Field<Action<Candle>>(chart, "CandleSelected")(day));
+                ui.Do(() => Call(Field<Label>(form, "_status"), "OnClick", EventArgs.Empty));
+                WaitFor(() => ui.Do(() => Field<IntradayPanel>(form, "_intradayChart").Data.Date) == day.Date, "that day's minutes");
+                Assert.Equal(day.Close, ui.Do(() => Field<IntradayPanel>(form, "_intradayChart").Data.Points.Last().Price));
+            }
+        }
+
+        [Fact]
+        public void Settings_dialog_saves_and_applies_the_choices()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000");
+                ui.Post(() => Call(form, "OpenSettings"));
+                SettingsDialog dialog = null;
+                WaitFor(() => (dialog = ui.Do(() => Application.OpenForms.OfType<SettingsDialog>().FirstOrDefault())) != null, "the dialog");
+                ui.Do(() =>
+                {
+                    Field<Control>(dialog, "_refreshField").Controls[0].Text = "7";
+                    Field<CheckBox>(dialog, "_topBar").Checked = false;
+                    Field<ComboBox>(dialog, "_iconStyle").SelectedIndex = 1;
+                    ((Button)dialog.AcceptButton).PerformClick();
+                });
+                WaitFor(() => dialog.IsDisposed, "the dialog to close");
+                AppSettings saved = new ConfigStore().LoadSettings();
+                Assert.Equal(7, saved.refreshSeconds); Assert.False(saved.showTopBar); Assert.Equal("wechat", saved.iconStyle);
+                Assert.Equal(7000, ui.Do(() => Field<System.Windows.Forms.Timer>(form, "_quoteTimer").Interval));
+                Assert.False(ui.Do(() => Field<AppSettings>(form, "_settings").showTopBar));
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Transparency_menu_sets_and_saves_the_background_opacity()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000");
+                ui.Do(() => ((ToolStripMenuItem)form.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "背景透明度")).DropDownItems.Cast<ToolStripItem>().First(i => i.Text == "30%").PerformClick());
+                Assert.Equal(0.7, new ConfigStore().LoadSettings().backgroundOpacity, 3);
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Profile_loads_validates_saves_and_shows_the_name_in_the_window()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000");
+                var profile = ui.Do(() => { var f = new UserProfileForm(api, state); f.Show(); return f; });
+                WaitFor(() => ui.Do(() => Field<TextBox>(profile, "_name").Text).StartsWith("用户"), "the loaded name");
+                Func<string> status = () => ui.Do(() => Field<Label>(profile, "_status").Text);
+                Type(ui, profile, "_name", "王");
+                Click(ui, profile, "_save");
+                Assert.Equal("用户名请填写2至20个字符。", status());
+                Type(ui, profile, "_name", "盯盘老王"); Type(ui, profile, "_bio", "价值投资");
+                Click(ui, profile, "_remove");
+                Click(ui, profile, "_save");
+                WaitFor(() => status().StartsWith("已保存"), "the save");
+                UserProfileData saved = api.GetProfileAsync(state.token, state.deviceId).Result;
+                Assert.Equal("盯盘老王", saved.userName); Assert.Equal("价值投资", saved.bio); Assert.Null(saved.avatarDataUrl);
+                ui.Do(() => form.RefreshUserProfileAsync()).Wait();
+                Assert.Equal("当前账号：盯盘老王", ui.Do(() => form.ContextMenuStrip.Items[0].Text));
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Switch_account_and_sign_out_end_the_window_with_the_users_choice()
+        {
+            using (var ui = Ui.Open())
+            {
+                foreach (var choice in new[] { "切换账号…", "退出登录" })
+                {
+                    var (context, form, api, state) = Float(ui, "sh600000");
+                    ui.Do(() => form.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == choice).PerformClick());
+                    Assert.True(form.IsDisposed);
+                    Assert.True(context.SignOutRequested);
+                    Assert.Equal(choice == "退出登录", context.ExitAfterSignOut);
+                }
+            }
+        }
+
+        [Fact]
+        public void Heartbeat_ends_the_program_when_another_device_signs_in()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000");
+                // The same account signs in on another device, which ends this device's token.
+                api.PasswordLoginAsync(World.LastPhone, "float-password-1", "other-device").Wait();
+                ui.Post(() => Call(context, "CheckHeartbeatAsync"));
+                Assert.Contains("账号已在另一台设备登录", ui.Answer(DialogResult.OK));
+                WaitFor(() => form.IsDisposed, "the window to close");
+                Assert.Null(state.token);
+                Assert.Null(new AuthStore().LoadState().token);
+            }
+        }
+
+        [Fact]
+        public void Hotkeys_show_pin_and_hide_the_window_and_keys_act_on_rows()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000");
+                Func<bool> visible = () => ui.Do(() => form.Visible);
+                Action<string> xdotool = args => Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }).WaitForExit();
+                Thread.Sleep(500);
+                xdotool("key F12"); WaitFor(visible, "F12 to show");
+                xdotool("key F12"); WaitFor(() => !visible(), "F12 to hide");
+                xdotool("keydown F2"); WaitFor(visible, "F2 held");
+                xdotool("keyup F2"); WaitFor(() => !visible(), "F2 released");
+                xdotool("key ctrl+alt+d"); WaitFor(visible, "Ctrl+Alt+D to pin");
+                WaitFor(() => Rows(ui, form).Count == 1, "the row");
+                ui.Do(() => typeof(MainForm).GetField("_selectedIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0));
+                ui.Do(() => Call(form, "OnMainKeyDown", form, new KeyEventArgs(Keys.Return)));
+                Assert.Contains(ui.Do(() => Application.OpenForms.OfType<KlineForm>().Select(f => f.Text).ToList()), t => t.StartsWith("浦发银行"));
+                ui.Do(() => Call(form, "OnMainKeyDown", form, new KeyEventArgs(Keys.Escape)));
+                Assert.False(visible());
+                ui.Do(form.ExitForAuthentication);
+            }
+        }
+
+        [Fact]
+        public void Client_version_query_reads_the_servers_latest_release()
+        {
+            ClientUpdateInfo update = World.Api().GetClientUpdateAsync().Result;
+            Assert.Equal("3.0.0", update.version);
+            Assert.EndsWith("AStockFloatWatch-3.0.0.zip", update.downloadUrl);
+            Assert.Equal(64, update.sha256.Length);
+        }
+
+        [Fact]
+        public void Window_position_settings_and_watchlist_survive_a_restart()
+        {
+            using (var ui = Ui.Open())
+            {
+                var (context, form, api, state) = Float(ui, "sh600000", "sh510300");
+                ui.Do(() => { form.Show(); form.Location = new System.Drawing.Point(300, 200); });
+                ui.Do(form.ExitForAuthentication);
+                Assert.Equal(300, new ConfigStore().LoadSettings().window.x);
+                var again = ui.Do(() => { var f = new MainForm(api, state); f.Show(); return f; });
+                Assert.Equal(new System.Drawing.Point(300, 200), ui.Do(() => again.Location));
+                Assert.Equal(new[] { "sh600000", "sh510300" }, ui.Do(() => Field<WatchlistConfig>(again, "_watchlist").symbols));
+                ui.Do(again.ExitForAuthentication);
+            }
+        }
+    }
+}
