@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 namespace AStockFloatWatch
@@ -19,12 +20,13 @@ namespace AStockFloatWatch
             AuthLocalState state = store.LoadState();
             using (var api = new AuthApiClient(configuration))
             {
+                // Blocking calls run on the thread pool, so no continuation waits for this thread.
                 while (true)
                 {
                     AuthSessionResponse session = null;
                     if (!string.IsNullOrWhiteSpace(state.token))
                     {
-                        try { session = api.ValidateAsync(state.token, state.deviceId).GetAwaiter().GetResult(); }
+                        try { session = Task.Run(() => api.ValidateAsync(state.token, state.deviceId)).GetAwaiter().GetResult(); }
                         catch (AuthApiException ex) { if (ex.StatusCode == 401) store.ClearSession(state); }
                         catch (Exception) { }
                     }
@@ -51,7 +53,7 @@ namespace AStockFloatWatch
                     {
                         Application.Run(context);
                         if (!context.SignOutRequested) return;
-                        try { api.LogoutAsync(state.token, state.deviceId).GetAwaiter().GetResult(); } catch { }
+                        try { Task.Run(() => api.LogoutAsync(state.token, state.deviceId)).GetAwaiter().GetResult(); } catch { }
                         store.ClearSession(state);
                         if (context.ExitAfterSignOut) return;
                     }

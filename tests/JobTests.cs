@@ -36,24 +36,26 @@ namespace AStockFloatWatch.Tests
         {
             var api = World.Api(); var state = NewState(); var store = new AuthStore();
             store.SaveSession(state, World.SignUp(api, state, true));
-            MethodInfo main = typeof(AuthStore).Assembly.EntryPoint;
-            using (var ui = Ui.Open())
+            // The program itself, started as a user starts it, against the same stand-in and store.
+            Func<Process> launch = () => Process.Start(new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AStockFloatWatch.exe") + "\"") { UseShellExecute = false });
+            int seen = World.Server.Requests.Count;
+            using (Process program = launch())
             {
-                bool ended = false;
-                ui.Post(() => { main.Invoke(null, null); ended = true; });
-                MainForm shown = null;
-                WaitFor(() => (shown = ui.Do(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault())) != null, "the floating window");
-                ui.Do(shown.ExitForAuthentication);
-                WaitFor(() => ended, "the program to end");
-                // A token that the server no longer knows is cleared and the login opens.
-                store.SaveSession(state, new AuthSessionResponse { token = "stale", phoneMasked = "x" });
-                ended = false;
-                ui.Post(() => { main.Invoke(null, null); ended = true; });
-                LoginForm login = null;
-                WaitFor(() => (login = ui.Do(() => Application.OpenForms.OfType<LoginForm>().FirstOrDefault())) != null, "the login");
-                Assert.Null(new AuthStore().LoadState().token);
-                ui.Do(login.Close);
-                WaitFor(() => ended, "the program to end");
+                WaitFor(() => World.Server.Requests.Skip(seen).Any(r => r.StartsWith("GET localhost/api/watchlist")), "the floating window's first sync");
+                Assert.Contains(World.Server.Requests.Skip(seen), r => r.StartsWith("POST localhost/api/auth/validate"));
+                Assert.False(program.HasExited);
+                program.Kill();
+            }
+            // A token that the server no longer knows is cleared and the login opens instead.
+            store.SaveSession(state, new AuthSessionResponse { token = "stale", phoneMasked = "x" });
+            seen = World.Server.Requests.Count;
+            using (Process program = launch())
+            {
+                WaitFor(() => new AuthStore().LoadState().token == null, "the stale token to be cleared");
+                Thread.Sleep(3000);
+                Assert.False(program.HasExited);
+                Assert.DoesNotContain(World.Server.Requests.Skip(seen), r => r.Contains("api/watchlist"));
+                program.Kill();
             }
         }
 

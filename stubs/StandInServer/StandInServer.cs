@@ -226,7 +226,7 @@ namespace StandIn
                     case "GET api/watchlist": return Watchlist(account);
                     case "PUT api/watchlist":
                         if (Convert.ToInt32(body["revision"]) != account.WatchRevision) { status = 409; var current = Watchlist(account); current["code"] = "watchlist_conflict"; return current; }
-                        account.Symbols = ((object[])body["symbols"] ?? new object[0]).Select(x => Convert.ToString(x).ToLowerInvariant()).Distinct().Take(500).ToList();
+                        account.Symbols = ((System.Collections.IEnumerable)body["symbols"] ?? new object[0]).Cast<object>().Select(x => Convert.ToString(x).ToLowerInvariant()).Distinct().Take(500).ToList();
                         account.WatchRevision++;
                         return Watchlist(account);
                     case "GET api/profile": return Profile(account);
