@@ -7,7 +7,7 @@ mkdir -p "$build"
 bash "$root/stubs/native/build.sh" "$build/native"
 if [ ! -f "$build/standin.pfx" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout "$build/standin.key" -out "$build/standin.pem" \
-    -subj "/CN=AStockFloatWatch stand-in" -addext "basicConstraints=critical,CA:TRUE" \
+    -subj "/CN=AStockFloatWatch stand-in $(date +%s%N)" -addext "basicConstraints=critical,CA:TRUE" \
     -addext "subjectAltName=DNS:qt.gtimg.cn,DNS:smartbox.gtimg.cn,DNS:web.ifzq.gtimg.cn,DNS:stock2.finance.sina.com.cn" 2>/dev/null
   openssl pkcs12 -export -legacy -out "$build/standin.pfx" -inkey "$build/standin.key" -in "$build/standin.pem" -passout pass:standin
 fi
