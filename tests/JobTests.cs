@@ -60,9 +60,7 @@ namespace AStockFloatWatch.Tests
         }
 
         private static LoginForm ShowLogin(Ui ui) { return ui.Do(() => { var form = new LoginForm(World.Api(), NewState()); form.Show(); return form; }); }
-        private static void Type(Ui ui, object form, string field, string text) { ui.Do(() => Field<TextBox>(form, field).Text = text); }
         private static string Message(Ui ui, LoginForm form) { return ui.Do(() => Field<Label>(form, "_messageLabel").Text); }
-        private static void Click(Ui ui, object form, string field) { ui.Do(() => Field<Button>(form, field).PerformClick()); }
         private static void ClickLink(Ui ui, object form, string field) { ui.Do(() => { var link = Field<LinkLabel>(form, field); Call(link, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(link.Links[0])); }); }
 
         [Fact]
@@ -74,11 +72,11 @@ namespace AStockFloatWatch.Tests
             using (var ui = Ui.Open())
             {
                 LoginForm form = ShowLogin(ui);
-                Type(ui, form, "_phoneBox", phone); Type(ui, form, "_codeBox", "wrong-password-1");
-                Click(ui, form, "_loginButton");
+                ui.Type(form, "_phoneBox", phone); ui.Type(form, "_codeBox", "wrong-password-1");
+                ui.Click(form, "_loginButton");
                 WaitFor(() => Message(ui, form) == "手机号或密码错误。", "the server's message");
-                Type(ui, form, "_codeBox", "correct-horse-1");
-                Click(ui, form, "_loginButton");
+                ui.Type(form, "_codeBox", "correct-horse-1");
+                ui.Click(form, "_loginButton");
                 WaitFor(() => form.Session != null, "the session");
                 Assert.Equal(registered.phoneMasked, form.Session.phoneMasked);
             }
@@ -91,11 +89,11 @@ namespace AStockFloatWatch.Tests
             {
                 LoginForm form = ShowLogin(ui);
                 ui.Do(() => Field<RadioButton>(form, "_smsMode").Checked = true);
-                Type(ui, form, "_phoneBox", "1380013800");
-                Click(ui, form, "_sendButton");
+                ui.Type(form, "_phoneBox", "1380013800");
+                ui.Click(form, "_sendButton");
                 Assert.Equal("请输入正确的11位手机号。", Message(ui, form));
-                Type(ui, form, "_phoneBox", World.NewPhone());
-                Click(ui, form, "_sendButton");
+                ui.Type(form, "_phoneBox", World.NewPhone());
+                ui.Click(form, "_sendButton");
                 WaitFor(() => ui.Do(() => Field<TextBox>(form, "_codeBox").Text).Length == 6, "the filled code");
                 Assert.Matches("^\\d+ 秒后重试$", ui.Do(() => Field<Button>(form, "_sendButton").Text));
                 Assert.False(ui.Do(() => Field<Button>(form, "_sendButton").Enabled));
@@ -106,15 +104,15 @@ namespace AStockFloatWatch.Tests
         {
             LoginForm form = ShowLogin(ui);
             if (reset) ClickLink(ui, form, "_resetLink"); else ui.Do(() => Field<RadioButton>(form, "_smsMode").Checked = true);
-            Type(ui, form, "_phoneBox", phone);
-            Click(ui, form, "_sendButton");
+            ui.Type(form, "_phoneBox", phone);
+            ui.Click(form, "_sendButton");
             WaitFor(() => ui.Do(() => Field<TextBox>(form, "_codeBox").Text).Length == 6, "the filled code");
             if (password != null)
             {
                 if (!reset) ClickLink(ui, form, "_passwordOptionsLink");
-                Type(ui, form, "_newPassword", password); Type(ui, form, "_confirmPassword", password);
+                ui.Type(form, "_newPassword", password); ui.Type(form, "_confirmPassword", password);
             }
-            Click(ui, form, "_loginButton");
+            ui.Click(form, "_loginButton");
             WaitFor(() => form.Session != null, "the session");
             return form.Session;
         }
@@ -145,11 +143,11 @@ namespace AStockFloatWatch.Tests
             {
                 var form = ui.Do(() => { var f = new MembershipForm(api, new AuthStore().LoadConfiguration(), state, session); f.Show(); return f; });
                 Assert.Equal("未开通会员，请选择套餐", ui.Do(() => Field<Label>(form, "_statusLabel").Text));
-                Click(ui, form, "_yearlyButton");
+                ui.Click(form, "_yearlyButton");
                 WaitFor(() => ui.Do(() => Field<Label>(form, "_orderLabel").Text).Contains("金额 39 元"), "the order");
                 string orderId = ui.Do(() => Field<string>(form, "_lastOrderId"));
                 Assert.StartsWith("https://openapi.alipay.com/gateway.do", ui.Do(() => Field<string>(form, "_checkoutUrl")));
-                ui.Post(() => Click(ui, form, "_refreshButton"));
+                ui.Post(() => ui.Click(form, "_refreshButton"));
                 Assert.Contains("等待付款", ui.Answer(DialogResult.OK));
                 Assert.Contains("暂未查询到已生效的会员", ui.Answer(DialogResult.OK));
                 World.Server.MarkOrderPaid(orderId);
@@ -187,18 +185,18 @@ namespace AStockFloatWatch.Tests
             {
                 var dialog = ui.Do(() => { var d = new SearchDialog(); d.Show(); return d; });
                 Func<List<SearchResult>> results = () => ui.Do(() => Field<ListView>(dialog, "_results").Items.Cast<ListViewItem>().Select(i => (SearchResult)i.Tag).ToList());
-                Type(ui, dialog, "_keyword", "平安");
-                Click(ui, dialog, "_search");
+                ui.Type(dialog, "_keyword", "平安");
+                ui.Click(dialog, "_search");
                 WaitFor(() => results().Count == 2, "the name hits");
                 Assert.Equal(new[] { "sh601318", "sz000001" }, results().Select(r => r.Symbol).OrderBy(s => s));
-                Type(ui, dialog, "_keyword", "159915");
-                Click(ui, dialog, "_search");
+                ui.Type(dialog, "_keyword", "159915");
+                ui.Click(dialog, "_search");
                 WaitFor(() => results().Any(r => r.Name == "创业板ETF"), "the code hit");
-                Type(ui, dialog, "_keyword", "600999");
-                Click(ui, dialog, "_search");
+                ui.Type(dialog, "_keyword", "600999");
+                ui.Click(dialog, "_search");
                 WaitFor(() => results().Any(r => r.Symbol == "sh600999"), "the typed code");
                 Assert.Equal("直接添加 sh600999", results()[0].Name);
-                Click(ui, dialog, "_add");
+                ui.Click(dialog, "_add");
                 Assert.Equal("sh600999", dialog.SelectedSymbol);
             }
         }
@@ -314,12 +312,12 @@ namespace AStockFloatWatch.Tests
                 var profile = ui.Do(() => { var f = new UserProfileForm(api, state); f.Show(); return f; });
                 WaitFor(() => ui.Do(() => Field<TextBox>(profile, "_name").Text).StartsWith("用户"), "the loaded name");
                 Func<string> status = () => ui.Do(() => Field<Label>(profile, "_status").Text);
-                Type(ui, profile, "_name", "王");
-                Click(ui, profile, "_save");
+                ui.Type(profile, "_name", "王");
+                ui.Click(profile, "_save");
                 Assert.Equal("用户名请填写2至20个字符。", status());
-                Type(ui, profile, "_name", "盯盘老王"); Type(ui, profile, "_bio", "价值投资");
-                Click(ui, profile, "_remove");
-                Click(ui, profile, "_save");
+                ui.Type(profile, "_name", "盯盘老王"); ui.Type(profile, "_bio", "价值投资");
+                ui.Click(profile, "_remove");
+                ui.Click(profile, "_save");
                 WaitFor(() => status().StartsWith("已保存"), "the save");
                 UserProfileData saved = api.GetProfileAsync(state.token, state.deviceId).Result;
                 Assert.Equal("盯盘老王", saved.userName); Assert.Equal("价值投资", saved.bio); Assert.Null(saved.avatarDataUrl);

@@ -189,8 +189,8 @@ namespace AStockFloatWatch.Tests
             {
                 var form = ui.Do(() => { var f = new LoginForm(World.Api(), new AuthStore().LoadState()); f.Show(); return f; });
                 Func<string> message = () => ui.Do(() => Field<Label>(form, "_messageLabel").Text);
-                Action<string, string> type = (field, text) => ui.Do(() => Field<TextBox>(form, field).Text = text);
-                Action login = () => ui.Do(() => Field<Button>(form, "_loginButton").PerformClick());
+                Action<string, string> type = (field, text) => ui.Type(form, field, text);
+                Action login = () => ui.Click(form, "_loginButton");
                 type("_phoneBox", "1390000"); login();
                 Assert.Equal("请输入正确的11位手机号。", message());
                 type("_phoneBox", "13900000000"); type("_codeBox", "short"); login();
@@ -216,8 +216,8 @@ namespace AStockFloatWatch.Tests
                 var form = ui.Do(() => { var f = new UserProfileForm(api, state); f.Show(); return f; });
                 WaitFor(() => ui.Do(() => Field<Button>(form, "_save").Enabled), "the loaded profile");
                 Func<string> status = () => ui.Do(() => Field<Label>(form, "_status").Text);
-                Action<string, string> type = (field, text) => ui.Do(() => Field<TextBox>(form, field).Text = text);
-                Action save = () => ui.Do(() => Field<Button>(form, "_save").PerformClick());
+                Action<string, string> type = (field, text) => ui.Type(form, field, text);
+                Action save = () => ui.Click(form, "_save");
                 type("_name", new string('名', 21)); save();
                 Assert.Equal("用户名请填写2至20个字符。", status());
                 type("_name", "👍🏽👍🏽"); type("_bio", new string('字', 121)); save();

@@ -85,6 +85,9 @@ namespace AStockFloatWatch.Tests
 
         public T Do<T>(Func<T> action) { return (T)_host.Invoke(action); }
         public void Do(Action action) { _host.Invoke(action); }
+        public void Type(object form, string field, string text) { Do(() => Field<TextBox>(form, field).Text = text); }
+        public void Click(object form, string field) { Do(() => Field<Button>(form, field).PerformClick()); }
+
         /// <summary>Starts work on the UI thread without waiting, for calls that open a modal box.</summary>
         public void Post(Action action) { _host.BeginInvoke(action); }
 

@@ -21,7 +21,6 @@ namespace StandIn
     {
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
         public readonly List<Security> Securities;
-        public Func<DateTime> Clock = () => DateTime.Now;
 
         public Market(string dataPath)
         {
@@ -39,7 +38,7 @@ namespace StandIn
         /// <summary>The session the feed shows now and how many of its minutes have passed.</summary>
         public DateTime CurrentDay(Security s, out int minutesPassed)
         {
-            DateTime now = Clock();
+            DateTime now = DateTime.Now;
             DateTime day = now.Date;
             if (s.IsGold) { minutesPassed = Math.Max(1, (int)(now - day).TotalMinutes); return day; }
             int clock = now.Hour * 60 + now.Minute;
@@ -265,7 +264,7 @@ namespace StandIn
                 if (percent >= 9.9) limitUp++;
                 if (percent <= -9.9) limitDown++;
             }
-            return new Dictionary<string, object> { { "up", up }, { "down", down }, { "flat", flat }, { "limitUp", limitUp }, { "limitDown", limitDown }, { "time", time.ToString("yyyy-MM-dd HH:mm:ss", Inv) }, { "historical", day != Clock().Date } };
+            return new Dictionary<string, object> { { "up", up }, { "down", down }, { "flat", flat }, { "limitUp", limitUp }, { "limitDown", limitDown }, { "time", time.ToString("yyyy-MM-dd HH:mm:ss", Inv) }, { "historical", day != DateTime.Today } };
         }
 
         /// <summary>Gold minute line, wrapped in the script assignment the feed uses.</summary>
