@@ -42,6 +42,7 @@ public sealed class KlineForm : BufferedDialog
     private bool _suppressModeReload;
     private bool _reloadPending;
     private DateTime? _selectedCandleDate;
+    private int? _pastDayRevision;
     private bool _shown;
     private readonly bool _showWithoutActivation;
     private bool _customChrome;
@@ -220,8 +221,8 @@ public sealed class KlineForm : BufferedDialog
         _refreshTimer.Tick += async (_, _) =>
         {
             await RefreshQuoteAsync();
-            if (_mode.SelectedIndex == 0) await LoadIntradayAsync(false);
-            else if (!_selectedCandleDate.HasValue) await LoadCandleAsync();
+            if (_mode.SelectedIndex == 0 && _pastDayRevision != _chartRevision) await LoadIntradayAsync(false);
+            else if (_mode.SelectedIndex > 0 && !_selectedCandleDate.HasValue) await LoadCandleAsync();
         };
         Shown += async (_, _) =>
         {
@@ -453,10 +454,11 @@ public sealed class KlineForm : BufferedDialog
             var data = await _intradayService.GetHistoricalIntradayAsync(_symbol, date);
             RunOnUi(() =>
             {
-                // The combo switch to intraday runs with the suppression flag. It still bumps no
-                // revision, so the status click and timer logic see the past day as the shown
-                // chart.
+                // The combo switch to intraday runs with the suppression flag and bumps no revision.
+                // The revision is noted, so the timer leaves the past day shown until the mode,
+                // range or day changes.
                 if (revision != _chartRevision) return;
+                _pastDayRevision = _chartRevision;
                 _selectedCandleDate = null;
                 _status.Cursor = Cursors.Default;
                 _intradayChart.Data = data;

@@ -52,6 +52,8 @@ namespace AStockFloatWatch
                     using (var context = new AuthenticatedApplicationContext(api, store, state, session))
                     {
                         Application.Run(context);
+                        // Mono leaves the quit message of ExitThread queued; drained here, it cannot end the next login dialog.
+                        Application.DoEvents();
                         if (!context.SignOutRequested) return;
                         try { Task.Run(() => api.LogoutAsync(state.token, state.deviceId)).GetAwaiter().GetResult(); } catch { }
                         store.ClearSession(state);

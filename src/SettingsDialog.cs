@@ -27,6 +27,7 @@ namespace AStockFloatWatch
         private readonly ComboBox _iconStyle = new ComboBox();
         private readonly Button _chooseIcon = new RoundedButton();
         private readonly Label _iconPath = new Label();
+        private bool _settingCustomIcon;
         private readonly PictureBox _iconPreview = new PictureBox();
         private SoftNumericField _refreshField;
         private SoftNumericField _fontField;
@@ -86,7 +87,7 @@ namespace AStockFloatWatch
             _iconStyle.SelectedIndex = StyleIndex(current.iconStyle);
             // Index 6 is the "custom" entry. Choosing it opens the file picker straight away, and
             // cancelling that picker still leaves custom selected.
-            _iconStyle.SelectedIndexChanged += delegate { if (_iconStyle.SelectedIndex == 6) ChooseCustomIcon(); UpdateIconPreview(); };
+            _iconStyle.SelectedIndexChanged += delegate { if (_iconStyle.SelectedIndex == 6 && !_settingCustomIcon) ChooseCustomIcon(); UpdateIconPreview(); };
             Controls.Add(_iconStyle);
             _chooseIcon.Text = "选择本地图片"; _chooseIcon.SetBounds(385, 357, 110, 27);
             _chooseIcon.Click += delegate { ChooseCustomIcon(); };
@@ -261,9 +262,10 @@ namespace AStockFloatWatch
                 if (!String.IsNullOrWhiteSpace(Settings.customIconPath) && File.Exists(Settings.customIconPath)) dialog.FileName = Settings.customIconPath;
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
                 Settings.customIconPath = dialog.FileName;
-                // Setting index 6 raises SelectedIndexChanged, which refreshes the preview. When
-                // the index was already 6, the explicit refresh below is the one that applies.
-                _iconStyle.SelectedIndex = 6;
+                // Setting index 6 raises SelectedIndexChanged, which refreshes the preview; the flag
+                // keeps it from asking for the image again. When the index was already 6, the
+                // explicit refresh below is the one that applies.
+                _settingCustomIcon = true; _iconStyle.SelectedIndex = 6; _settingCustomIcon = false;
                 UpdateIconPreview();
             }
         }

@@ -31,15 +31,24 @@ namespace AStockFloatWatch.Tests
 
         private static List<Quote> Rows(Ui ui, MainForm form) { return ui.Do(() => Field<List<Quote>>(form, "_rows").ToList()); }
 
+        /// <summary>The program itself, started as a user starts it, against the same stand-in and store.</summary>
+        private static Process Launch() { return Process.Start(new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AStockFloatWatch.exe") + "\"") { UseShellExecute = false }); }
+
+        private static string Xdotool(string args)
+        {
+            using (Process tool = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                string output = tool.StandardOutput.ReadToEnd(); tool.WaitForExit(); return output.Trim();
+            }
+        }
+
         [Fact]
         public void Start_validates_a_stored_session_else_shows_the_login()
         {
             var api = World.Api(); var state = NewState(); var store = new AuthStore();
             store.SaveSession(state, World.SignUp(api, state, true));
-            // The program itself, started as a user starts it, against the same stand-in and store.
-            Func<Process> launch = () => Process.Start(new ProcessStartInfo("mono", "\"" + System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AStockFloatWatch.exe") + "\"") { UseShellExecute = false });
             int seen = World.Server.Requests.Count;
-            using (Process program = launch())
+            using (Process program = Launch())
             {
                 WaitFor(() => World.Server.Requests.Skip(seen).Any(r => r.StartsWith("GET localhost/api/watchlist")), "the floating window's first sync");
                 Assert.Contains(World.Server.Requests.Skip(seen), r => r.StartsWith("POST localhost/api/auth/validate"));
@@ -49,7 +58,7 @@ namespace AStockFloatWatch.Tests
             // A token that the server no longer knows is cleared and the login opens instead.
             store.SaveSession(state, new AuthSessionResponse { token = "stale", phoneMasked = "x" });
             seen = World.Server.Requests.Count;
-            using (Process program = launch())
+            using (Process program = Launch())
             {
                 WaitFor(() => new AuthStore().LoadState().token == null, "the stale token to be cleared");
                 Thread.Sleep(3000);
@@ -263,6 +272,10 @@ namespace AStockFloatWatch.Tests
                 ui.Do(() => Call(Field<Label>(form, "_status"), "OnClick", EventArgs.Empty));
                 WaitFor(() => ui.Do(() => Field<IntradayPanel>(form, "_intradayChart").Data.Date) == day.Date, "that day's minutes");
                 Assert.Equal(day.Close, ui.Do(() => Field<IntradayPanel>(form, "_intradayChart").Data.Points.Last().Price));
+                // A refresh tick renews the quote and leaves the chosen day in place.
+                ui.Do(() => Call(Field<System.Windows.Forms.Timer>(form, "_refreshTimer"), "OnTick", EventArgs.Empty));
+                WaitFor(() => ui.Do(() => !Field<bool>(form, "_quoteRefreshing") && !Field<bool>(form, "_loading")), "the refresh");
+                Assert.Equal(day.Date, ui.Do(() => Field<IntradayPanel>(form, "_intradayChart").Data.Date));
             }
         }
 
@@ -280,11 +293,22 @@ namespace AStockFloatWatch.Tests
                     Field<Control>(dialog, "_refreshField").Controls[0].Text = "7";
                     Field<CheckBox>(dialog, "_topBar").Checked = false;
                     Field<ComboBox>(dialog, "_iconStyle").SelectedIndex = 1;
-                    ((Button)dialog.AcceptButton).PerformClick();
                 });
+                // 选择本地图片 asks once for the image, and the custom style takes it.
+                // The image lies outside the picker's first folder: Mono's thumbnails of it could hold up the picker's Open.
+                string icon = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "astock-test-icon.png");
+                using (var image = new System.Drawing.Bitmap(16, 16)) image.Save(icon);
+                Func<Form> picker = () => ui.Do(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm"));
+                ui.Post(() => Field<Button>(dialog, "_chooseIcon").PerformClick());
+                WaitFor(() => picker() != null, "the picker");
+                Form first = picker();
+                ui.Do(() => { first.Controls.OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = icon; ((Button)first.AcceptButton).PerformClick(); });
+                WaitFor(() => (picker() ?? first) != first || ui.Do(() => Field<Label>(dialog, "_iconPath").Text) == icon, "the chosen image");
+                Assert.Null(picker());
+                ui.Do(() => ((Button)dialog.AcceptButton).PerformClick());
                 WaitFor(() => dialog.IsDisposed, "the dialog to close");
                 AppSettings saved = new ConfigStore().LoadSettings();
-                Assert.Equal(7, saved.refreshSeconds); Assert.False(saved.showTopBar); Assert.Equal("wechat", saved.iconStyle);
+                Assert.Equal(7, saved.refreshSeconds); Assert.False(saved.showTopBar); Assert.Equal("custom", saved.iconStyle); Assert.Equal(icon, saved.customIconPath);
                 Assert.Equal(7000, ui.Do(() => Field<System.Windows.Forms.Timer>(form, "_quoteTimer").Interval));
                 Assert.False(ui.Do(() => Field<AppSettings>(form, "_settings").showTopBar));
                 ui.Do(form.ExitForAuthentication);
@@ -328,18 +352,34 @@ namespace AStockFloatWatch.Tests
         }
 
         [Fact]
-        public void Switch_account_and_sign_out_end_the_window_with_the_users_choice()
+        public void Switch_account_leaves_the_login_open_and_sign_out_ends_the_window()
         {
+            var api = World.Api(); var state = NewState(); var store = new AuthStore();
+            store.SaveSession(state, World.SignUp(api, state, true));
+            var config = new ConfigStore(); AppSettings settings = config.LoadSettings();
+            settings.showTopBar = true; settings.window = new WindowSettings { x = 300, y = 200 }; config.SaveSettings(settings);
+            using (Process program = Launch())
+            {
+                // Mono's WM_NAME is not what xdotool matches, so the shown windows' titles are read instead.
+                Func<string, bool> shown = title => Xdotool("search --onlyvisible --name \"\" getwindowname %@").Split('\n').Contains(title);
+                WaitFor(() => shown("盯盘喵"), "the floating window");
+                Thread.Sleep(1000);
+                // MainForm puts the account button 110 px from its right side and 49 px down, and opens its menu below it.
+                Xdotool("mousemove 594 261 click 1");
+                Thread.Sleep(1000);
+                Xdotool("mousemove 650 333 click 1");
+                WaitFor(() => new AuthStore().LoadState().token == null, "the token to be cleared");
+                WaitFor(() => shown("登录盯盘喵"), "the login window");
+                Thread.Sleep(2000);
+                Assert.False(program.HasExited);
+                program.Kill();
+            }
             using (var ui = Ui.Open())
             {
-                foreach (var choice in new[] { "切换账号…", "退出登录" })
-                {
-                    var (context, form, api, state) = Float(ui, "sh600000");
-                    ui.Do(() => form.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == choice).PerformClick());
-                    Assert.True(form.IsDisposed);
-                    Assert.True(context.SignOutRequested);
-                    Assert.Equal(choice == "退出登录", context.ExitAfterSignOut);
-                }
+                var (context, form, _, _) = Float(ui, "sh600000");
+                ui.Do(() => form.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "退出登录").PerformClick());
+                Assert.True(form.IsDisposed);
+                Assert.True(context.SignOutRequested && context.ExitAfterSignOut);
             }
         }
 
@@ -366,13 +406,12 @@ namespace AStockFloatWatch.Tests
             {
                 var (context, form, api, state) = Float(ui, "sh600000");
                 Func<bool> visible = () => ui.Do(() => form.Visible);
-                Action<string> xdotool = args => Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false }).WaitForExit();
                 Thread.Sleep(500);
-                xdotool("key F12"); WaitFor(visible, "F12 to show");
-                xdotool("key F12"); WaitFor(() => !visible(), "F12 to hide");
-                xdotool("keydown F2"); WaitFor(visible, "F2 held");
-                xdotool("keyup F2"); WaitFor(() => !visible(), "F2 released");
-                xdotool("key ctrl+alt+d"); WaitFor(visible, "Ctrl+Alt+D to pin");
+                Xdotool("key F12"); WaitFor(visible, "F12 to show");
+                Xdotool("key F12"); WaitFor(() => !visible(), "F12 to hide");
+                Xdotool("keydown F2"); WaitFor(visible, "F2 held");
+                Xdotool("keyup F2"); WaitFor(() => !visible(), "F2 released");
+                Xdotool("key ctrl+alt+d"); WaitFor(visible, "Ctrl+Alt+D to pin");
                 WaitFor(() => Rows(ui, form).Count == 1, "the row");
                 ui.Do(() => typeof(MainForm).GetField("_selectedIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0));
                 ui.Do(() => Call(form, "OnMainKeyDown", form, new KeyEventArgs(Keys.Return)));

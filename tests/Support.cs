@@ -71,6 +71,8 @@ namespace AStockFloatWatch.Tests
 
         private Ui()
         {
+            // The stand-in is up before any form reaches for the network, whichever test runs first.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(World).TypeHandle);
             _thread = new Thread(() =>
             {
                 _host = new Form { ShowInTaskbar = false, Opacity = 0, Size = new System.Drawing.Size(1, 1) };
