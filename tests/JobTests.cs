@@ -412,6 +412,13 @@ namespace AStockFloatWatch.Tests
                 Xdotool("keydown F2"); WaitFor(visible, "F2 held");
                 Xdotool("keyup F2"); WaitFor(() => !visible(), "F2 released");
                 Xdotool("key ctrl+alt+d"); WaitFor(visible, "Ctrl+Alt+D to pin");
+                // Dragging the top bar moves the window with the pointer, and a drop near the right side docks it there.
+                ui.Do(() => form.Location = new System.Drawing.Point(200, 200));
+                Xdotool("mousemove 350 220 mousedown 1 sleep 0.5 mousemove 450 320 sleep 0.5 mouseup 1");
+                WaitFor(() => ui.Do(() => form.Location) == new System.Drawing.Point(300, 300), "the window to follow the pointer");
+                int right = ui.Do(() => Screen.FromControl(form).WorkingArea.Right), width = ui.Do(() => form.Width);
+                Xdotool($"mousemove 450 320 mousedown 1 sleep 0.5 mousemove {150 + right - width - 20} 320 sleep 0.5 mouseup 1");
+                WaitFor(() => ui.Do(() => form.Right) == right, "the window to dock at the right side");
                 WaitFor(() => Rows(ui, form).Count == 1, "the row");
                 ui.Do(() => typeof(MainForm).GetField("_selectedIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0));
                 ui.Do(() => Call(form, "OnMainKeyDown", form, new KeyEventArgs(Keys.Return)));

@@ -2,8 +2,10 @@
  * UpdateLayeredWindow puts the selected bitmap of a memory DC on the form's X window
  * (premultiplied colour over black); RegisterHotKey grabs the key on the root window and a thread
  * posts WM_HOTKEY to the form the way Mono's X11 driver receives posted messages; GetAsyncKeyState
- * reads the X keymap. The DC bookkeeping that gdi32.c exposes lives here too, so both share it.
- * The hook calls, ReleaseCapture and SendMessage are plain. */
+ * reads the X keymap; SendMessage with WM_NCLBUTTONDOWN on HTCAPTION moves the form's top-level X
+ * window with the pointer while button 1 is held and then posts WM_EXITSIZEMOVE, as the Windows
+ * move loop does. The DC bookkeeping that gdi32.c exposes lives here too, so both share it.
+ * The hook calls, ReleaseCapture and any other message sent are plain. */
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/XKBlib.h>
@@ -128,24 +130,26 @@ int UnregisterHotKey(void *hwnd, int id)
     return found;
 }
 
-/* Sends WM_HOTKEY the way Mono's X11 driver takes posted messages: a ClientMessage of type
- * _SWF_PostMessageAtom with {hwnd, message, wParam, lParam}. */
-static void post_hotkey(HotKey *key)
+/* Posts a message the way Mono's X11 driver takes posted messages: a ClientMessage of type
+ * _SWF_PostMessageAtom with {hwnd, message, wParam, lParam}. The caller holds the lock. */
+static void post_message(long hwnd, long message, long w, long l)
 {
     XEvent event;
     memset(&event, 0, sizeof event);
     event.xclient.type = ClientMessage;
     event.xclient.display = display;
-    event.xclient.window = (Window)key->hwnd;
+    event.xclient.window = (Window)hwnd;
     event.xclient.message_type = XInternAtom(display, "_SWF_PostMessageAtom", False);
     event.xclient.format = 32;
-    event.xclient.data.l[0] = key->hwnd;
-    event.xclient.data.l[1] = 0x0312;
-    event.xclient.data.l[2] = key->id;
-    event.xclient.data.l[3] = (long)((key->vk << 16) | (key->modifiers & 0xF));
-    XSendEvent(display, (Window)key->hwnd, False, NoEventMask, &event);
+    event.xclient.data.l[0] = hwnd;
+    event.xclient.data.l[1] = message;
+    event.xclient.data.l[2] = w;
+    event.xclient.data.l[3] = l;
+    XSendEvent(display, (Window)hwnd, False, NoEventMask, &event);
     XFlush(display);
 }
+
+static void post_hotkey(HotKey *key) { post_message(key->hwnd, 0x0312, key->id, (long)((key->vk << 16) | (key->modifiers & 0xF))); }
 
 static void *hotkey_thread(void *unused)
 {
@@ -251,9 +255,43 @@ int UpdateLayeredWindow(void *hwnd, void *dst, NativePoint *position, NativeSize
     return ok;
 }
 
+/* WM_NCLBUTTONDOWN (0xA1) on HTCAPTION (2): the window follows the pointer's offset until button 1
+ * is released, then WM_EXITSIZEMOVE (0x232) is posted to the form. */
+void *SendMessage(void *hwnd, int message, void *w, void *l)
+{
+    (void)l;
+    if (message != 0xA1 || (intptr_t)w != 2) return NULL;
+    pthread_mutex_lock(&lock);
+    Display *d = connect_display();
+    if (!d) { pthread_mutex_unlock(&lock); return NULL; }
+    /* The form's handle may be an inner window: the one moved is its ancestor just below the root. */
+    Window root = DefaultRootWindow(d), top = (Window)(intptr_t)hwnd, parent = None, child, unused, *children;
+    unsigned int count, mask;
+    while (XQueryTree(d, top, &unused, &parent, &children, &count)) {
+        if (children) XFree(children);
+        if (parent == root || parent == None) break;
+        top = parent;
+    }
+    XWindowAttributes start;
+    int x0, y0, x, y, wx, wy;
+    XGetWindowAttributes(d, top, &start);
+    XQueryPointer(d, root, &unused, &child, &x0, &y0, &wx, &wy, &mask);
+    while (mask & Button1Mask) {
+        pthread_mutex_unlock(&lock);
+        usleep(10000);
+        pthread_mutex_lock(&lock);
+        XQueryPointer(d, root, &unused, &child, &x, &y, &wx, &wy, &mask);
+        XMoveWindow(d, top, start.x + x - x0, start.y + y - y0);
+        XFlush(d);
+    }
+    post_message((long)(intptr_t)hwnd, 0x0232, 0, 0);
+    pthread_mutex_unlock(&lock);
+    return NULL;
+}
+
 /* ---- plain ---- */
 void *SetWindowsHookEx(int id, void *callback, void *module, unsigned int thread) { (void)id; (void)callback; (void)module; (void)thread; return NULL; }
 int UnhookWindowsHookEx(void *hook) { (void)hook; return 1; }
 void *CallNextHookEx(void *hook, int code, void *w, void *l) { (void)hook; (void)code; (void)w; (void)l; return NULL; }
 int ReleaseCapture(void) { return 1; }
-void *SendMessage(void *hwnd, int message, void *w, void *l) { (void)hwnd; (void)message; (void)w; (void)l; return NULL; }
+
