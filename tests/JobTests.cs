@@ -29,6 +29,9 @@ namespace AStockFloatWatch.Tests
             return (context, form, api, state);
         }
 
+        /// <summary>Saves the window's place with the top bar shown, as a fresh install has it; the settings test hides it.</summary>
+        private static void SaveTopBarAt(WindowSettings window) { var config = new ConfigStore(); AppSettings settings = config.LoadSettings(); settings.showTopBar = true; settings.window = window; config.SaveSettings(settings); }
+
         private static List<Quote> Rows(Ui ui, MainForm form) { return ui.Do(() => Field<List<Quote>>(form, "_rows").ToList()); }
 
         /// <summary>The program itself, started as a user starts it, against the same stand-in and store.</summary>
@@ -356,8 +359,7 @@ namespace AStockFloatWatch.Tests
         {
             var api = World.Api(); var state = NewState(); var store = new AuthStore();
             store.SaveSession(state, World.SignUp(api, state, true));
-            var config = new ConfigStore(); AppSettings settings = config.LoadSettings();
-            settings.showTopBar = true; settings.window = new WindowSettings { x = 300, y = 200 }; config.SaveSettings(settings);
+            SaveTopBarAt(new WindowSettings { x = 300, y = 200 });
             using (Process program = Launch())
             {
                 // Mono's WM_NAME is not what xdotool matches, so the shown windows' titles are read instead.
@@ -402,6 +404,7 @@ namespace AStockFloatWatch.Tests
         [Fact]
         public void Hotkeys_show_pin_and_hide_the_window_and_keys_act_on_rows()
         {
+            SaveTopBarAt(new WindowSettings { x = 200, y = 200 });
             using (var ui = Ui.Open())
             {
                 var (context, form, api, state) = Float(ui, "sh600000");
@@ -413,7 +416,6 @@ namespace AStockFloatWatch.Tests
                 Xdotool("keyup F2"); WaitFor(() => !visible(), "F2 released");
                 Xdotool("key ctrl+alt+d"); WaitFor(visible, "Ctrl+Alt+D to pin");
                 // Dragging the top bar moves the window with the pointer, and a drop near the right side docks it there.
-                ui.Do(() => form.Location = new System.Drawing.Point(200, 200));
                 Xdotool("mousemove 350 220 mousedown 1 sleep 0.5 mousemove 450 320 sleep 0.5 mouseup 1");
                 WaitFor(() => ui.Do(() => form.Location) == new System.Drawing.Point(300, 300), "the window to follow the pointer");
                 int right = ui.Do(() => Screen.FromControl(form).WorkingArea.Right), width = ui.Do(() => form.Width);
