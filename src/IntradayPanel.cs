@@ -14,9 +14,9 @@ public sealed class IntradayPanel : Control {
     private IntradayData _data;
     private int _hoverIndex = -1;
     /// <summary>
-    /// Assigning new data drops the hover index so it cannot point into a different point list.
+    /// Assigning new data drops the hover index and text, and tells listeners, so neither can point into a different point list.
     /// </summary>
-    public string HoverText { get; private set; } public IntradayData Data { get { return _data; } set { _data = value; _hoverIndex = -1; HoverText = null; Invalidate(); } }
+    public string HoverText { get; private set; } public IntradayData Data { get { return _data; } set { _data = value; _hoverIndex = -1; HoverText = null; Invalidate(); RaiseHoverChanged(); } }
     public event EventHandler HoverTextChanged;
     public IntradayPanel() { DoubleBuffered = true; BackColor = DesktopTheme.ChartSurface; SetStyle(ControlStyles.ResizeRedraw, true); MouseMove += OnChartMouseMove; MouseLeave += delegate { _hoverIndex = -1; HoverText = null; Invalidate(); RaiseHoverChanged(); }; }
     protected override void OnPaint(PaintEventArgs e) {

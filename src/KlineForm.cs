@@ -504,8 +504,9 @@ public sealed class KlineForm : BufferedDialog
                 if (revision != _chartRevision) return;
                 _klineChart.Candles = candles;
                 ShowChart(_klineChart);
-                // Last() throws on an empty list. The exception surfaces through the UI callback's
-                // Invoke into the catch below as a load failure.
+                // RunOnUi swallows the InvalidOperationException that Last() throws on an empty
+                // list, so an empty answer is shown as a load failure here.
+                if (candles.Count == 0) { _status.Text = periodName + "K加载失败：暂无K线数据"; return; }
                 var latest = candles.Last();
                 _status.Text = $"{latest.Date:yyyy-MM-dd}  开 {latest.Open:0.###}  高 {latest.High:0.###}  低 {latest.Low:0.###}  收 {latest.Close:0.###}    {candles.Count} 根"
                     + (candles.Count < count ? "（当前可用历史）" : "");

@@ -19,9 +19,9 @@ namespace AStockFloatWatch
         public string HoverText { get; private set; }
         /// <summary>
         /// Assigning null stores an empty list, so painting and mouse handlers never see null;
-        /// hover state is cleared because old indexes may not fit the new list.
+        /// hover state is cleared, and listeners told, because old indexes may not fit the new list.
         /// </summary>
-        public List<Candle> Candles { get { return _candles; } set { _candles = value ?? new List<Candle>(); _hoverIndex = -1; HoverText = null; Invalidate(); } }
+        public List<Candle> Candles { get { return _candles; } set { _candles = value ?? new List<Candle>(); _hoverIndex = -1; HoverText = null; Invalidate(); RaiseHoverChanged(); } }
         public event EventHandler HoverTextChanged;
         public event Action<Candle> CandleSelected;
 
@@ -132,10 +132,10 @@ namespace AStockFloatWatch
         {
             if (_candles.Count == 0) return;
             var plot = new Rectangle(52, 30, Math.Max(10, ClientSize.Width - 68), Math.Max(10, ClientSize.Height - 67));
-            // Integer division by the slot width picks the bar under the cursor; the 1 px floor
-            // keeps the divisor positive, and the result is clamped so positions outside the plot
-            // map to the nearest end bar.
-            int index = (int)((e.X - plot.Left) / Math.Max(1f, plot.Width / (float)_candles.Count));
+            // Dividing by the slot width that painting uses picks the bar under the cursor, also
+            // when a slot is narrower than 1 px; the result is clamped so positions outside the
+            // plot map to the nearest end bar.
+            int index = (int)((e.X - plot.Left) / (plot.Width / (float)_candles.Count));
             index = Math.Max(0, Math.Min(_candles.Count - 1, index));
             // Only a change of bar redraws and raises HoverTextChanged, so moving within one slot
             // stays quiet.
@@ -155,7 +155,7 @@ namespace AStockFloatWatch
             var plot = new Rectangle(52, 30, Math.Max(10, ClientSize.Width - 68), Math.Max(10, ClientSize.Height - 67));
             // Unlike hover, clicks outside the plot area are ignored rather than clamped.
             if (!plot.Contains(e.Location)) return;
-            int index = (int)((e.X - plot.Left) / Math.Max(1f, plot.Width / (float)_candles.Count));
+            int index = (int)((e.X - plot.Left) / (plot.Width / (float)_candles.Count));
             index = Math.Max(0, Math.Min(_candles.Count - 1, index));
             _hoverIndex = index;
             Invalidate();

@@ -163,7 +163,9 @@ namespace AStockFloatWatch
             int height = CalculateHeight();
             // Manual placement, or the default start position would replace the saved one.
             StartPosition = FormStartPosition.Manual;
-            Bounds = new Rectangle(_settings.window.x, _settings.window.y, width, height);
+            // Settings without a saved window section start at the default position.
+            WindowSettings saved = _settings.window ?? new WindowSettings();
+            Bounds = new Rectangle(saved.x, saved.y, width, height);
 
             // If the saved position is entirely off every screen (for example a monitor was
             // removed), the window starts centred. Otherwise it is pulled fully inside the working

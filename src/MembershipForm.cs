@@ -339,9 +339,9 @@ namespace AStockFloatWatch
             {
                 await CheckOrderStatusAsync(true);
             }
-            // CheckOrderStatusAsync may have closed and disposed the form; continuing would show
-            // boxes and set results on it.
-            if (IsDisposed) return;
+            // CheckOrderStatusAsync may have closed the form; closing a modal form sets its result
+            // but does not dispose it, and continuing would show boxes and set results on it.
+            if (IsDisposed || DialogResult != DialogResult.None) return;
             try
             {
                 AuthSessionResponse response = await _api.ValidateAsync(_state.token, _state.deviceId);

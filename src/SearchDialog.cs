@@ -153,11 +153,10 @@ namespace AStockFloatWatch
 
         private async Task SearchAsync()
         {
-            if (string.IsNullOrWhiteSpace(_keyword.Text)) return;
+            if (string.IsNullOrWhiteSpace(_keyword.Text) || !_search.Enabled) return;
             // The search button is disabled while a request is in flight, and the finally block
-            // turns it back on even when the search throws. Enter in the keyword box still calls
-            // SearchAsync, though, so two searches can overlap and the last one to finish fills
-            // the list.
+            // turns it back on even when the search throws. Enter in the keyword box is refused
+            // while it is disabled too, so two searches never overlap.
             _search.Enabled = false;
             _tip.Text = "正在搜索…";
             // The label is shown before the await, so a slow or failing request never leaves an

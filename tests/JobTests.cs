@@ -270,6 +270,10 @@ namespace AStockFloatWatch.Tests
                 WaitFor(() => ui.Do(() => chart.Candles.Count) == 120 && ui.Do(() => chart.Candles[1].Date.Month != chart.Candles[0].Date.Month), "120 monthly candles");
                 ui.Do(() => Field<ComboBox>(form, "_mode").SelectedIndex = 1);
                 WaitFor(() => ui.Do(() => chart.Candles.Count) == 120 && ui.Do(() => (chart.Candles[1].Date - chart.Candles[0].Date).TotalDays < 5), "120 daily candles");
+                // With more bars than plot pixels, hover picks the bar painted under the cursor: bar 61 lies 51 px into a 100 px plot of 120.
+                var narrow = ui.Do(() => new KlinePanel { Size = new System.Drawing.Size(168, 200), Candles = chart.Candles });
+                ui.Do(() => Call(narrow, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 103, 100, 0)));
+                Assert.StartsWith(ui.Do(() => chart.Candles[61].Date.ToString("yyyy-MM-dd")), ui.Do(() => narrow.HoverText));
                 Candle day = ui.Do(() => chart.Candles[100]);
                 ui.Do(() => Field<Action<Candle>>(chart, "CandleSelected")(day));
                 ui.Do(() => Call(Field<Label>(form, "_status"), "OnClick", EventArgs.Empty));
@@ -453,6 +457,11 @@ namespace AStockFloatWatch.Tests
                 Assert.Equal(new System.Drawing.Point(300, 200), ui.Do(() => again.Location));
                 Assert.Equal(new[] { "sh600000", "sh510300" }, ui.Do(() => Field<WatchlistConfig>(again, "_watchlist").symbols));
                 ui.Do(again.ExitForAuthentication);
+                // Settings without a window section start the window at the default place.
+                var config = new ConfigStore(); AppSettings settings = config.LoadSettings(); settings.window = null; config.SaveSettings(settings);
+                var fresh = ui.Do(() => { var f = new MainForm(api, state); f.Show(); return f; });
+                Assert.Equal(new System.Drawing.Point(80, 80), ui.Do(() => fresh.Location));
+                ui.Do(fresh.ExitForAuthentication);
             }
         }
     }
