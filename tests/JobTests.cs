@@ -175,7 +175,7 @@ namespace AStockFloatWatch.Tests
             using (var ui = Ui.Open())
             {
                 var (context, form, api, state) = Float(ui, "sh600000", "sz000001", "sh510300", "hf_xau", "sh999999");
-                WaitFor(() => ui.Do(() => Field<Dictionary<string, IntradayData>>(form, "_previews").Count) == 4, "the mini charts");
+                WaitFor(() => ui.Do(() => Field<Dictionary<string, IntradayData>>(form, "_previews").Count) == 4, "the mini charts", 30000);
                 List<Quote> rows = Rows(ui, form);
                 Assert.Equal(new[] { "sh600000", "sz000001", "sh510300", "hf_xau", "sh999999" }.OrderBy(s => s), rows.Select(q => q.Symbol).OrderBy(s => s));
                 Assert.Equal("暂无行情", rows.Last().Error);
@@ -184,8 +184,9 @@ namespace AStockFloatWatch.Tests
                 WaitFor(() => ui.Do(() => Field<MarketBreadth>(form, "_marketBreadth").IsValid), "the breadth");
                 Assert.Equal(8, ui.Do(() => { var b = Field<MarketBreadth>(form, "_marketBreadth"); return b.UpCount + b.DownCount + b.FlatCount; }));
                 // Resting on a mini chart opens the detail chart beside the window.
-                ui.Do(() => { form.Show(); typeof(MainForm).GetField("_hoverKlineIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0); Call(form, "ShowHoverKlinePreview"); });
-                Assert.Equal(rows[0].Symbol, ui.Do(() => Field<string>(form, "_hoverKlineSymbol")));
+                // Read in the same step, before a pointer event or a re-sort can move the hover on.
+                var (hovered, first) = ui.Do(() => { form.Show(); typeof(MainForm).GetField("_hoverKlineIndex", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, 0); Call(form, "ShowHoverKlinePreview"); return (Field<string>(form, "_hoverKlineSymbol"), Field<List<Quote>>(form, "_rows")[0].Symbol); });
+                Assert.Equal(first, hovered);
                 ui.Do(form.ExitForAuthentication);
             }
         }

@@ -76,7 +76,8 @@ namespace AStockFloatWatch.Tests
             _thread = new Thread(() =>
             {
                 _host = new Form { ShowInTaskbar = false, Opacity = 0, Size = new System.Drawing.Size(1, 1) };
-                _host.Load += delegate { _ready.Set(); };
+                // Mono sets the thread that Invoke checks only after Load, so Shown marks the thread ready.
+                _host.Shown += delegate { _ready.Set(); };
                 Application.Run(_host);
             });
             _thread.SetApartmentState(ApartmentState.STA);
