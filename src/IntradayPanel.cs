@@ -20,7 +20,7 @@ public sealed class IntradayPanel : Control {
     public event EventHandler HoverTextChanged;
     public IntradayPanel() { DoubleBuffered = true; BackColor = DesktopTheme.ChartSurface; SetStyle(ControlStyles.ResizeRedraw, true); MouseMove += OnChartMouseMove; MouseLeave += delegate { _hoverIndex = -1; HoverText = null; Invalidate(); RaiseHoverChanged(); }; }
     protected override void OnPaint(PaintEventArgs e) {
-        base.OnPaint(e); Graphics g = e.Graphics; g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        base.OnPaint(e); Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias;
         if (_data == null || _data.Points.Count == 0) { using (var brush = new SolidBrush(DesktopTheme.ChartMuted)) using (var font = new Font("Microsoft YaHei UI", 11f)) { string text = "暂无分时数据"; SizeF sz = g.MeasureString(text, font); g.DrawString(text, font, brush, Math.Max(15f, (Width - sz.Width) / 2), Math.Max(15f, (Height - sz.Height) / 2)); } return; }
         using (var legendFont = new Font(Font.FontFamily, 8f)) using (var averageBrush = new SolidBrush(Color.FromArgb(246, 201, 105))) g.DrawString(_data.AverageEstimated ? "━ 均线（按分钟量估算）" : "━ 分时均价", legendFont, averageBrush, 49, 0);
         // Volume plot sits 12px under the price plot and is at least 20px tall. The bottom 50px
@@ -40,7 +40,7 @@ public sealed class IntradayPanel : Control {
         using (var grid = new Pen(DesktopTheme.ChartBorder)) using (var zero = new Pen(DesktopTheme.ChartMuted, 1.6f)) using (var text = new SolidBrush(DesktopTheme.ChartMuted)) using (var smallFont = new Font(Font.FontFamily, 8.25f)) {
             // Line 2 of 0..4 is the previous close and is drawn thicker. The percent labels are
             // relative to that close.
-            for (int i = 0; i <= 4; i++) { float y = pricePlot.Top + pricePlot.Height * i / 4f; g.DrawLine(i == 2 ? zero : grid, pricePlot.Left, y, pricePlot.Right, y); decimal value = max - ((max - min) * i / 4); decimal gain = prevClose == 0 ? 0 : ((value - prevClose) / prevClose) * 100m; g.DrawString(value.ToString("0.###"), smallFont, text, 2, y - 7); string pct = gain.ToString("+0.00;-0.00;0.00") + "%"; SizeF pctSize = g.MeasureString(pct, smallFont); g.DrawString(pct, smallFont, text, pricePlot.Right + 4, y - 7); }
+            for (int i = 0; i <= 4; i++) { float y = pricePlot.Top + pricePlot.Height * i / 4f; g.DrawLine(i == 2 ? zero : grid, pricePlot.Left, y, pricePlot.Right, y); decimal value = max - ((max - min) * i / 4); decimal gain = prevClose == 0 ? 0 : ((value - prevClose) / prevClose) * 100m; g.DrawString(value.ToString("0.###"), smallFont, text, 2, y - 7); string pct = gain.ToString("+0.00;-0.00;0.00") + "%"; g.DrawString(pct, smallFont, text, pricePlot.Right + 4, y - 7); }
             for (int i = 0; i <= 4; i++) { float x = pricePlot.Left + pricePlot.Width * i / 4f; g.DrawLine(grid, x, pricePlot.Top, x, volumePlot.Bottom); }
         }
         // Points with no positive average are skipped, so the average line can have fewer points

@@ -71,7 +71,7 @@ namespace AStockFloatWatch
             // Index 4 of the quote row is used as the previous close only when it parses and is
             // positive; otherwise the caller's fallback stays.
             if (qtRow != null && qtRow.Length > 4 && TryObjectDecimal(qtRow[4], out realPrevClose) && realPrevClose > 0) result.PrevClose = realPrevClose;
-            decimal previousCumulativeVolumeSeconds = 0;
+            decimal previousCumulativeVolume = 0;
 
             foreach (var raw in rows)
             {
@@ -83,19 +83,19 @@ namespace AStockFloatWatch
                     !decimal.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out price)) continue;
                 // Missing or unparsable volume and amount fields become 0, which yields average 0
                 // and leaves the point for CompleteAverage to estimate.
-                decimal cumulativeVolumeSeconds; decimal.TryParse(parts.Length > 2 ? parts[2] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out cumulativeVolumeSeconds);
+                decimal cumulativeVolume; decimal.TryParse(parts.Length > 2 ? parts[2] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out cumulativeVolume);
                 decimal cumulativeAmount; decimal.TryParse(parts.Length > 3 ? parts[3] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out cumulativeAmount);
                 // Volume is scaled by 100 before dividing. Example: amount 1,250,000 over volume
                 // 1,000 gives 1,250,000 / 100,000 = 12.5.
-                decimal average = cumulativeVolumeSeconds > 0 ? cumulativeAmount / (cumulativeVolumeSeconds * 100) : 0;
+                decimal average = cumulativeVolume > 0 ? cumulativeAmount / (cumulativeVolume * 100) : 0;
                 // An average outside half to one and a half times the price is treated as bad data
                 // and cleared. At price 10, only 5 to 15 is kept.
                 if (average > 0 && (average < price * 0.5M || average > price * 1.5M)) average = 0;
                 // Rows carry running totals, so each minute's volume is the difference from the
                 // previous row. Totals of 1,500 then 1,800 give 300; a drop in the total gives 0
                 // rather than a negative.
-                decimal volume = Math.Max(0, cumulativeVolumeSeconds - previousCumulativeVolumeSeconds);
-                previousCumulativeVolumeSeconds = cumulativeVolumeSeconds;
+                decimal volume = Math.Max(0, cumulativeVolume - previousCumulativeVolume);
+                previousCumulativeVolume = cumulativeVolume;
                 result.Points.Add(new MinutePoint { Time = time, Price = price, AveragePrice = average, Volume = volume });
             }
             if (result.Points.Count == 0) throw new Exception("暂无分时数据");
@@ -151,21 +151,21 @@ namespace AStockFloatWatch
                 DateTime parsedDate;
                 if (!DateTime.TryParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedDate)) continue;
                 var result = new IntradayData { Symbol = symbol, Date = parsedDate.Date };
-                decimal prec; TryObjectDecimal(day["prec"], out prec); result.PrevClose = prec;
-                decimal previousCumulativeVolumeSeconds = 0;
+                decimal prevClose; TryObjectDecimal(day["prec"], out prevClose); result.PrevClose = prevClose;
+                decimal previousCumulativeVolume = 0;
                 foreach (object rowRaw in rows)
                 {
                     string[] parts = Convert.ToString(rowRaw, CultureInfo.InvariantCulture).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     DateTime time; decimal price;
                     if (parts.Length < 2 || !DateTime.TryParseExact(date + parts[0], "yyyyMMddHHmm", CultureInfo.InvariantCulture, DateTimeStyles.None, out time) ||
                         !decimal.TryParse(parts[1], NumberStyles.Any, CultureInfo.InvariantCulture, out price)) continue;
-                    decimal cumulativeVolumeSeconds; decimal.TryParse(parts.Length > 2 ? parts[2] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out cumulativeVolumeSeconds);
+                    decimal cumulativeVolume; decimal.TryParse(parts.Length > 2 ? parts[2] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out cumulativeVolume);
                     decimal cumulativeAmount; decimal.TryParse(parts.Length > 3 ? parts[3] : "0", NumberStyles.Any, CultureInfo.InvariantCulture, out cumulativeAmount);
-                    decimal average = cumulativeVolumeSeconds > 0 ? cumulativeAmount / (cumulativeVolumeSeconds * 100) : 0;
+                    decimal average = cumulativeVolume > 0 ? cumulativeAmount / (cumulativeVolume * 100) : 0;
                     // This check has no average > 0 guard, so a zero average is cleared here too.
                     if (average < price * 0.5M || average > price * 1.5M) average = 0;
-                    result.Points.Add(new MinutePoint { Time = time, Price = price, AveragePrice = average, Volume = Math.Max(0, cumulativeVolumeSeconds - previousCumulativeVolumeSeconds) });
-                    previousCumulativeVolumeSeconds = cumulativeVolumeSeconds;
+                    result.Points.Add(new MinutePoint { Time = time, Price = price, AveragePrice = average, Volume = Math.Max(0, cumulativeVolume - previousCumulativeVolume) });
+                    previousCumulativeVolume = cumulativeVolume;
                 }
                 // Once a day matches, an empty result throws instead of trying later days.
                 if (result.Points.Count == 0) throw new Exception("该日暂无分时数据");
@@ -220,9 +220,9 @@ namespace AStockFloatWatch
                     !DateTime.TryParseExact(date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " " + Convert.ToString(time, CultureInfo.InvariantCulture), new[] { "yyyy-MM-dd HH:mm", "yyyy-MM-dd HHmm" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedTime) ||
                     !item.TryGetValue("price", out price) || !TryObjectDecimal(price, out converted)) continue;
                 object avg, volume; decimal parsedAvg, parsedVolume;
-                decimal avgV = item.TryGetValue("averagePrice", out avg) && TryObjectDecimal(avg, out parsedAvg) ? parsedAvg : 0;
+                decimal averagePrice = item.TryGetValue("averagePrice", out avg) && TryObjectDecimal(avg, out parsedAvg) ? parsedAvg : 0;
                 decimal volumeValue = item.TryGetValue("volume", out volume) && TryObjectDecimal(volume, out parsedVolume) ? parsedVolume : 0;
-                result.Points.Add(new MinutePoint { Time = parsedTime, Price = converted, AveragePrice = avgV, Volume = volumeValue });
+                result.Points.Add(new MinutePoint { Time = parsedTime, Price = converted, AveragePrice = averagePrice, Volume = volumeValue });
             }
             // This source needs at least two points; a single point is treated as no data.
             if (result.Points.Count < 2) throw new Exception("该日暂无分时数据");
@@ -241,8 +241,8 @@ namespace AStockFloatWatch
             int end = text.LastIndexOf('}');
             if (start < 0 || end <= start) throw new Exception("伦敦金分时数据格式不正确");
             var root = _json.DeserializeObject(text.Substring(start, end - start + 1)) as Dictionary<string, object>;
-            var result0 = root != null && root.ContainsKey("result") ? root["result"] as Dictionary<string, object> : null;
-            var data = result0 != null && result0.ContainsKey("data") ? result0["data"] as Dictionary<string, object> : null;
+            var resultNode = root != null && root.ContainsKey("result") ? root["result"] as Dictionary<string, object> : null;
+            var data = resultNode != null && resultNode.ContainsKey("data") ? resultNode["data"] as Dictionary<string, object> : null;
             object[] rows = data != null && data.ContainsKey("minLine_1d") ? data["minLine_1d"] as object[] : null;
             if (rows == null) throw new Exception("伦敦金暂无分时数据");
             var result = new IntradayData { Symbol = "hf_xau", PrevClose = fallbackPrevClose, Date = DateTime.Today };

@@ -29,7 +29,7 @@ public sealed class KlineForm : BufferedDialog
     private readonly Label _nameLabel = new Label();
     private readonly Label _codeLabel = new Label();
     private readonly ComboBox _mode = new ComboBox();
-    private readonly ComboBox _period = new ComboBox();
+    private readonly ComboBox _range = new ComboBox();
     private readonly Panel _rangePanel = new Panel();
     private readonly Button[] _modeButtons = new Button[4];
     private readonly Button[] _rangeButtons = new Button[3];
@@ -93,8 +93,8 @@ public sealed class KlineForm : BufferedDialog
         _header.Controls.AddRange(new Control[] { _nameLabel, _codeLabel, _close });
         _mode.Items.AddRange(new object[] { "分时", "日 K", "周 K", "月 K" });
         _mode.SelectedIndex = 0;
-        _period.Items.AddRange(new object[] { "30 根", "60 根", "120 根" });
-        _period.SelectedIndex = 1;
+        _range.Items.AddRange(new object[] { "30 根", "60 根", "120 根" });
+        _range.SelectedIndex = 1;
         for (int i = 0; i < 4; i++)
         {
             int index = i;
@@ -121,12 +121,12 @@ public sealed class KlineForm : BufferedDialog
             int currentIndex = index;
             RoundedButton button = new RoundedButton
             {
-                Text = _period.Items[index].ToString(),
+                Text = _range.Items[index].ToString(),
                 Bounds = new Rectangle(61 + index * 58, 2, 52, 25),
                 Font = Font,
                 CornerRadius = 6
             };
-            button.Click += (_, _) => _period.SelectedIndex = currentIndex;
+            button.Click += (_, _) => _range.SelectedIndex = currentIndex;
             _rangePanel.Controls.Add(button);
             _rangeButtons[index] = button;
         }
@@ -144,7 +144,7 @@ public sealed class KlineForm : BufferedDialog
                 if (_shown) await LoadModeAsync();
             }
         };
-        _period.SelectedIndexChanged += async (_, _) =>
+        _range.SelectedIndexChanged += async (_, _) =>
         {
             UpdateTabs();
             _chartRevision++;
@@ -252,7 +252,7 @@ public sealed class KlineForm : BufferedDialog
         for (int i = 0; i < _modeButtons.Length; i++)
             StyleTab(_modeButtons[i], _mode.SelectedIndex == i);
         for (int i = 0; i < _rangeButtons.Length; i++)
-            StyleTab(_rangeButtons[i], _period.SelectedIndex == i);
+            StyleTab(_rangeButtons[i], _range.SelectedIndex == i);
         LayoutPreview();
     }
 
@@ -355,11 +355,11 @@ public sealed class KlineForm : BufferedDialog
                     _changeLabel.Text = $"{quote.Change:+0.00;-0.00;0.00} ({quote.Percent:+0.00;-0.00;0.00}%)";
                     string[] values =
                     {
-                        gc(quote.Open), gc(quote.High), gc(quote.Low), gc(quote.PrevClose),
-                        gc(quote.TurnoverRate) + "%", gc(quote.VolumeRatio),
+                        FormatMetric(quote.Open), FormatMetric(quote.High), FormatMetric(quote.Low), FormatMetric(quote.PrevClose),
+                        FormatMetric(quote.TurnoverRate) + "%", FormatMetric(quote.VolumeRatio),
                         quote.PrevClose > 0 ? ((quote.High - quote.Low) / quote.PrevClose * 100).ToString("0.00") + "%" : "—",
-                        gc(quote.MarketCap) + " 亿", gc(quote.FloatMarketCap) + " 亿",
-                        gc(quote.Pe), gc(quote.Pb), quote.Percent.ToString("+0.00;-0.00;0.00") + "%"
+                        FormatMetric(quote.MarketCap) + " 亿", FormatMetric(quote.FloatMarketCap) + " 亿",
+                        FormatMetric(quote.Pe), FormatMetric(quote.Pb), quote.Percent.ToString("+0.00;-0.00;0.00") + "%"
                     };
                     for (int i = 0; i < values.Length; i++) _metricValues[i].Text = values[i];
                     // The price width changes with the digit count, so the change label is placed
@@ -491,7 +491,7 @@ public sealed class KlineForm : BufferedDialog
         _status.Cursor = Cursors.Default;
         // Range index 0 gives 30 bars, index 2 gives 120, and anything else gives 60, which
         // matches the default index 1.
-        int count = _period.SelectedIndex == 0 ? 30 : _period.SelectedIndex == 2 ? 120 : 60;
+        int count = _range.SelectedIndex == 0 ? 30 : _range.SelectedIndex == 2 ? 120 : 60;
         string periodName = _mode.SelectedIndex == 1 ? "日" : _mode.SelectedIndex == 2 ? "周" : "月";
         _status.Text = $"正在加载{periodName}K线…";
         try
@@ -606,7 +606,7 @@ public sealed class KlineForm : BufferedDialog
         return symbol.Substring(2);
     }
 
-    internal static string gc(decimal value)
+    internal static string FormatMetric(decimal value)
     {
         // Zero means the value is missing and shows as a dash, so a real zero cannot be shown.
         return value == 0 ? "—" : value.ToString("#,##0.00");

@@ -55,7 +55,7 @@ namespace AStockFloatWatch
             var max = _candles.Max(c => c.High); var min = _candles.Min(c => c.Low); if (max <= min) max = min + 1M;
             // Maps a price to pixels with max at plot.Top and min at plot.Bottom; for min 10, max
             // 20 and height 100, price 15 lands 50 px above the bottom.
-            Func<decimal, float> y = value => (float)(plot.Bottom - (float)((value - min) / (max - min)) * plot.Height);
+            Func<decimal, float> y = value => plot.Bottom - (float)((value - min) / (max - min)) * plot.Height;
             using (var gridBrush = new SolidBrush(DesktopTheme.ChartMuted))
             using (var grid = new Pen(DesktopTheme.ChartBorder))
             using (var font = new Font(Font.FontFamily, 7.5f))

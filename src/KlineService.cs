@@ -37,10 +37,10 @@ namespace AStockFloatWatch
             var data = root["data"] as Dictionary<string,object>; if (data == null || !data.ContainsKey(symbol)) throw new System.Exception("该品种暂无K线数据");
             var item = data[symbol] as Dictionary<string,object>; if (item == null) throw new System.Exception("该品种暂无K线数据");
             // The adjusted series is used when present, otherwise the plain period series.
-            var array = (item.ContainsKey("qfq" + period) ? item["qfq" + period] : item.ContainsKey(period) ? item[period] : null) as object[];
-            if (array == null) throw new System.Exception("该品种暂无K线数据");
+            var rows = (item.ContainsKey("qfq" + period) ? item["qfq" + period] : item.ContainsKey(period) ? item[period] : null) as object[];
+            if (rows == null) throw new System.Exception("该品种暂无K线数据");
             var candles = new List<Candle>();
-            foreach (var value in array)
+            foreach (var value in rows)
             {
                 var row = value as object[];
                 if (row != null && row.Length >= 5)

@@ -263,11 +263,11 @@ namespace AStockFloatWatch.Tests
                 Quote quote = ui.Do(() => Field<OrderBookPanel>(form, "_orderBook").Quote);
                 Assert.Equal(5, quote.Asks.Count(a => a.Price > quote.Price));
                 Assert.Equal(quote.Price.ToString("0.00"), ui.Do(() => Field<Label>(form, "_priceLabel").Text));
-                ui.Do(() => { Field<ComboBox>(form, "_period").SelectedIndex = 0; Field<ComboBox>(form, "_mode").SelectedIndex = 1; });
+                ui.Do(() => { Field<ComboBox>(form, "_range").SelectedIndex = 0; Field<ComboBox>(form, "_mode").SelectedIndex = 1; });
                 KlinePanel chart = ui.Do(() => Field<KlinePanel>(form, "_klineChart"));
                 WaitFor(() => ui.Do(() => chart.Candles.Count) == 30, "30 daily candles");
                 ui.Do(() => Field<ComboBox>(form, "_mode").SelectedIndex = 3);
-                ui.Do(() => Field<ComboBox>(form, "_period").SelectedIndex = 2);
+                ui.Do(() => Field<ComboBox>(form, "_range").SelectedIndex = 2);
                 WaitFor(() => ui.Do(() => chart.Candles.Count) == 120 && ui.Do(() => chart.Candles[1].Date.Month != chart.Candles[0].Date.Month), "120 monthly candles");
                 ui.Do(() => Field<ComboBox>(form, "_mode").SelectedIndex = 1);
                 WaitFor(() => ui.Do(() => chart.Candles.Count) == 120 && ui.Do(() => (chart.Candles[1].Date - chart.Candles[0].Date).TotalDays < 5), "120 daily candles");
