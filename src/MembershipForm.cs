@@ -163,8 +163,8 @@ namespace AStockFloatWatch
                 }
             }
             orderPanel.SetBounds(30, 295, 540, 161);
-            RoundedPanel period = orderPanel as RoundedPanel;
-            if (period != null) period.CornerRadius = 20;
+            RoundedPanel roundedPanel = orderPanel as RoundedPanel;
+            if (roundedPanel != null) roundedPanel.CornerRadius = 20;
             _orderLabel.SetBounds(20, 15, 500, 92);
             _paymentButton.SetBounds(105, 112, 155, 34);
             _copyButton.SetBounds(278, 112, 155, 34);
@@ -194,13 +194,13 @@ namespace AStockFloatWatch
             DesktopTheme.DrawCard(e.Graphics, new Rectangle(30, 341, 540, 161), 20);
             using (Font smallFont = new Font("Segoe UI", 8f, FontStyle.Bold))
             using (Font titleFont = new Font("Microsoft YaHei UI", 21f, FontStyle.Bold))
-            using (Font usableFont = new Font("Microsoft YaHei UI", 10f))
+            using (Font bodyFont = new Font("Microsoft YaHei UI", 10f))
             {
                 TextRenderer.DrawText(e.Graphics, "MEMBERSHIP  /  DESKTOP", smallFont, new Rectangle(32, 59, 340, 25), DesktopTheme.ActionInk, TextFormatFlags.VerticalCenter);
                 TextRenderer.DrawText(e.Graphics, "选择会员套餐", titleFont, new Rectangle(30, 78, 430, 44), DesktopTheme.Ink, TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(e.Graphics, _accountText, usableFont, new Rectangle(32, 128, 520, 30), DesktopTheme.Secondary, TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(e.Graphics, _statusLabel.Text, usableFont, new Rectangle(30, 164, 540, 38), _statusLabel.ForeColor, TextFormatFlags.VerticalCenter);
-                TextRenderer.DrawText(e.Graphics, _orderLabel.Text, usableFont, new Rectangle(50, 356, 500, 92), DesktopTheme.Ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(e.Graphics, _accountText, bodyFont, new Rectangle(32, 128, 520, 30), DesktopTheme.Secondary, TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(e.Graphics, _statusLabel.Text, bodyFont, new Rectangle(30, 164, 540, 38), _statusLabel.ForeColor, TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(e.Graphics, _orderLabel.Text, bodyFont, new Rectangle(50, 356, 500, 92), DesktopTheme.Ink, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
             }
         }
 
@@ -233,7 +233,7 @@ namespace AStockFloatWatch
                 _paymentButton.Enabled = !string.IsNullOrWhiteSpace(_lastOrderId) && !string.IsNullOrWhiteSpace(_checkoutUrl);
                 // Amount is in cents: 3900 becomes 39 and 650 becomes 6.5, with "0.##" dropping
                 // trailing zeros.
-                string amount = response.order == null ? "" : ((decimal)response.order.amountCents / 100m).ToString("0.##") + " 元";
+                string amount = response.order == null ? "" : (response.order.amountCents / 100m).ToString("0.##") + " 元";
                 _orderLabel.Text = displayName + "，金额 " + amount + "\r\n订单号：" + (_lastOrderId ?? "创建失败") + "\r\n等待付款，软件将每3秒自动查询订单状态。";
                 if (!string.IsNullOrWhiteSpace(_lastOrderId))
                 {

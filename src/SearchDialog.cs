@@ -32,7 +32,7 @@ namespace AStockFloatWatch
             _keyword.SetBounds(12, 12, 385, 26);
             _search.SetBounds(405, 10, 100, 29);
             _search.Text = "搜索";
-            _search.Click += async (a, b) => await SearchAsync();
+            _search.Click += async (s, e) => await SearchAsync();
             _keyword.KeyDown += async (s, e) =>
             {
                 if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; await SearchAsync(); }

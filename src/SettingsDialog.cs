@@ -181,13 +181,13 @@ namespace AStockFloatWatch
                     if (label.Text.StartsWith("颜色设置", StringComparison.Ordinal) || label.Text == "软件图标")
                         c.Visible = false;
                 }
-                if (c is Label && ((Label)c).Text.StartsWith("按住 F2", StringComparison.Ordinal)) c.Visible = false;
-                if (c is Label && c.Top >= 110 && c.Top < 645) ((Label)c).BackColor = DesktopTheme.Surface;
-                if (c is CheckBox) ((CheckBox)c).BackColor = DesktopTheme.Surface;
-                if (c is Button && ((Button)c).Text == "恢复默认颜色") { c.Left = 440; c.Width = 130; }
-                if (c is Button && ((Button)c).Text == "确定") { c.Left = 390; c.Width = 85; c.Height = 36; }
-                if (c is Button && ((Button)c).Text == "取消") { c.Left = 484; c.Width = 85; c.Height = 36; }
-                if (c is Button && ((Button)c).Text == "恢复默认设置") { ((Button)c).Width = 140; ((Button)c).Height = 36; }
+                if (c is Label && c.Text.StartsWith("按住 F2", StringComparison.Ordinal)) c.Visible = false;
+                if (c is Label && c.Top >= 110 && c.Top < 645) c.BackColor = DesktopTheme.Surface;
+                if (c is CheckBox) c.BackColor = DesktopTheme.Surface;
+                if (c is Button && c.Text == "恢复默认颜色") { c.Left = 440; c.Width = 130; }
+                if (c is Button && c.Text == "确定") { c.Left = 390; c.Width = 85; c.Height = 36; }
+                if (c is Button && c.Text == "取消") { c.Left = 484; c.Width = 85; c.Height = 36; }
+                if (c is Button && c.Text == "恢复默认设置") { c.Width = 140; c.Height = 36; }
             }
             AddSectionCard(88, 198, "基础显示");
             AddSectionCard(298, 194, "行情配色");

@@ -40,7 +40,7 @@ internal sealed class SoftSelectButton : Button {
         }
         // Text starts 13px in and stops 26px before the right edge, leaving room for the arrow.
         TextRenderer.DrawText(e.Graphics, Convert.ToString(_source.SelectedItem ?? "请选择"), Font, new Rectangle(13, 0, Width - 39, Height), DesktopTheme.Ink, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.PreserveGraphicsTranslateTransform);
-        using (var aid = new Font("Arial", 7f)) TextRenderer.DrawText(e.Graphics, "▼", aid, new Rectangle(Width - 25, 0, 16, Height), DesktopTheme.Secondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.PreserveGraphicsTranslateTransform);
+        using (var arrowFont = new Font("Arial", 7f)) TextRenderer.DrawText(e.Graphics, "▼", arrowFont, new Rectangle(Width - 25, 0, 16, Height), DesktopTheme.Secondary, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.PreserveGraphicsClipping | TextFormatFlags.PreserveGraphicsTranslateTransform);
     }
     /// <summary>
     /// The menu belongs to this button and is disposed with it.

@@ -36,8 +36,8 @@ public sealed class UserProfileForm : BufferedDialog {
   AddLabel("用于帖子和回复中的展示，登录仍使用手机号。",26,287,468,22,9f);AddLabel("个人简介（选填）",26,323,300,23,10f,FontStyle.Bold);
   AddLabel("最多120字",378,324,116,20,9f);_bio.SetBounds(26,352,468,76);_bio.Multiline=true;_bio.MaxLength=240;_bio.ScrollBars=ScrollBars.Vertical;_bio.AccessibleName="个人简介";
   _status.SetBounds(26,442,468,49);_status.Text="正在读取账号资料…";
-  _reload.Text="重新读取";_reload.SetBounds(26,510,110,34);_reload.Click+=async(s2,e2)=>await LoadProfileAsync();
-  _cancel.Text="关闭";_cancel.SetBounds(283,510,90,34);_cancel.Click+=(s,e)=>Close();_save.Text="保存修改";_save.SetBounds(384,510,110,34);_save.Enabled=false;_save.Click+=async(s2,e2)=>await SaveAsync();
+  _reload.Text="重新读取";_reload.SetBounds(26,510,110,34);_reload.Click+=async(s,e)=>await LoadProfileAsync();
+  _cancel.Text="关闭";_cancel.SetBounds(283,510,90,34);_cancel.Click+=(s,e)=>Close();_save.Text="保存修改";_save.SetBounds(384,510,110,34);_save.Enabled=false;_save.Click+=async(s,e)=>await SaveAsync();
   Controls.AddRange(new Control[]{_choose,_remove,_name,_bio,_status,_reload,_cancel,_save});CancelButton=_cancel;DesktopTheme.Apply(this);DesktopTheme.Primary(_save);
   _avatar.BackColor=DesktopTheme.Surface;_status.ForeColor=DesktopTheme.Secondary;foreach(var c in Controls)if(c is Label label)label.BackColor=Color.Transparent;foreach(var c in Controls)if(c is Label label&&label.Font.Bold)label.ForeColor=DesktopTheme.Ink;DesktopTheme.ApplyDialogChrome(this,"用户设置");SetAvatar(null);
   // Loading on Shown runs the request after the window is visible, and owner-relative centring has
@@ -61,7 +61,7 @@ public sealed class UserProfileForm : BufferedDialog {
  /// Decodes everything after the first comma as base64. Any decode failure falls back to the
  /// default avatar, and the previous image is disposed only after the new one is shown.
  /// </summary>
- void SetAvatar(string encoded){Image image=null;try{if(!string.IsNullOrEmpty(encoded)){var c=encoded.IndexOf(',');var data=Convert.FromBase64String(encoded.Substring(c+1));using(var stream=new MemoryStream(data))using(var source=Image.FromStream(stream))image=new Bitmap(source);}}catch{}if(image==null)image=DefaultUserAvatar.Create(104);var previous=_avatar.Image;_avatar.Image=image;if(previous!=null)previous.Dispose();}
+ void SetAvatar(string encoded){Image image=null;try{if(!string.IsNullOrEmpty(encoded)){var comma=encoded.IndexOf(',');var data=Convert.FromBase64String(encoded.Substring(comma+1));using(var stream=new MemoryStream(data))using(var source=Image.FromStream(stream))image=new Bitmap(source);}}catch{}if(image==null)image=DefaultUserAvatar.Create(104);var previous=_avatar.Image;_avatar.Image=image;if(previous!=null)previous.Dispose();}
  /// <summary>
  /// Rejects files over 15 MB and images over 40 million pixels before copying, so the stream can
  /// close while _original stays usable.
@@ -71,7 +71,7 @@ public sealed class UserProfileForm : BufferedDialog {
  /// Takes the centred square whose side is the short edge divided by zoom. A 1000x600 image at zoom
  /// 200 gives a 300 pixel square from (350,150), scaled to 192x192 JPEG.
  /// </summary>
- void CropAvatar(){if(_original==null)return;using(var b=new Bitmap(192,192))using(var g=Graphics.FromImage(b)){g.Clear(DesktopTheme.Surface);g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;float c=Math.Min(_original.Width,_original.Height)/(_zoom.Value/100f);g.DrawImage(_original,new Rectangle(0,0,192,192),new RectangleF((_original.Width-c)/2,(_original.Height-c)/2,c,c),GraphicsUnit.Pixel);using(var m=new MemoryStream()){b.Save(m,ImageFormat.Jpeg);_avatarChange="data:image/jpeg;base64,"+Convert.ToBase64String(m.ToArray());SetAvatar(_avatarChange);}}SetStatus("头像预览已更新，保存后生效。");}
+ void CropAvatar(){if(_original==null)return;using(var b=new Bitmap(192,192))using(var g=Graphics.FromImage(b)){g.Clear(DesktopTheme.Surface);g.InterpolationMode=System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;float side=Math.Min(_original.Width,_original.Height)/(_zoom.Value/100f);g.DrawImage(_original,new Rectangle(0,0,192,192),new RectangleF((_original.Width-side)/2,(_original.Height-side)/2,side,side),GraphicsUnit.Pixel);using(var m=new MemoryStream()){b.Save(m,ImageFormat.Jpeg);_avatarChange="data:image/jpeg;base64,"+Convert.ToBase64String(m.ToArray());SetAvatar(_avatarChange);}}SetStatus("头像预览已更新，保存后生效。");}
  /// <summary>
  /// Length is counted in text elements, so a combined emoji counts as one character. The stored
  /// revision goes with the save, and success clears _avatarChange so an unchanged avatar is not
