@@ -499,13 +499,13 @@ namespace AStockFloatWatch
             try { if (_watchRevision < 0) { var first = await _syncApi.GetWatchlistAsync(_syncState.token, _syncState.deviceId); _watchRevision = first.revision; _lastSyncedSymbols = first.symbols ?? new List<string>(); _store.SaveWatchlistOwner(first.accountId); }
                 // The operations are snapshotted, so edits made during the await stay pending for
                 // the next round.
-                var operations = new Dictionary<string, bool>(_pendingWatchOps, StringComparer.OrdinalIgnoreCase); var saved2 = await _syncApi.PutWatchlistAsync(_syncState.token, _syncState.deviceId, _watchRevision, ApplyWatchOps(_lastSyncedSymbols, operations));
+                var operations = new Dictionary<string, bool>(_pendingWatchOps, StringComparer.OrdinalIgnoreCase); var response = await _syncApi.PutWatchlistAsync(_syncState.token, _syncState.deviceId, _watchRevision, ApplyWatchOps(_lastSyncedSymbols, operations));
                 // On a revision conflict, the same operations are replayed once onto the server's
                 // newer list and retried at its revision.
-                if (saved2.code == "watchlist_conflict") saved2 = await _syncApi.PutWatchlistAsync(_syncState.token, _syncState.deviceId, saved2.revision, ApplyWatchOps(saved2.symbols, operations));
+                if (response.code == "watchlist_conflict") response = await _syncApi.PutWatchlistAsync(_syncState.token, _syncState.deviceId, response.revision, ApplyWatchOps(response.symbols, operations));
                 // An operation is cleared only if it still has the value that was sent. If the
                 // user toggled the symbol again meanwhile, the newer intent stays pending.
-                if (saved2.code != "watchlist_conflict") { saved = true; _watchRevision = saved2.revision; _lastSyncedSymbols = saved2.symbols ?? new List<string>(); foreach (var operation in operations) { bool v; if (_pendingWatchOps.TryGetValue(operation.Key, out v) && v == operation.Value) _pendingWatchOps.Remove(operation.Key); } ApplySyncedSymbols(ApplyWatchOps(_lastSyncedSymbols, _pendingWatchOps)); }
+                if (response.code != "watchlist_conflict") { saved = true; _watchRevision = response.revision; _lastSyncedSymbols = response.symbols ?? new List<string>(); foreach (var operation in operations) { bool pendingValue; if (_pendingWatchOps.TryGetValue(operation.Key, out pendingValue) && pendingValue == operation.Value) _pendingWatchOps.Remove(operation.Key); } ApplySyncedSymbols(ApplyWatchOps(_lastSyncedSymbols, _pendingWatchOps)); }
             }
             catch { }
             finally { _syncGate.Release(); if (saved && _pendingWatchOps.Count > 0) UploadSyncedWatchlistAsync(); }
@@ -826,7 +826,7 @@ namespace AStockFloatWatch
             using (SolidBrush bg = new SolidBrush(Color.FromArgb(66, 94, 79)))
             {
                 if (drawBackground) g.FillPath(bg, path);
-                using (Font fit = new Font(Font.FontFamily, (text == "⚙" || text == "账号") ? 8f : 10f)) DrawUiText(g, text, fit, rect, DesktopTheme.TopInk, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                using (Font buttonFont = new Font(Font.FontFamily, (text == "⚙" || text == "账号") ? 8f : 10f)) DrawUiText(g, text, buttonFont, rect, DesktopTheme.TopInk, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
         }
         private void DrawRows(Graphics g, int rowsTop, bool drawBackground)
@@ -925,12 +925,12 @@ namespace AStockFloatWatch
             // The baseline is the previous close, or the first point if that is not positive. The
             // price span has a floor of 0.001 or 0.01% of the baseline, so a flat series does not
             // divide by zero.
-            decimal b = data.PrevClose > 0 ? data.PrevClose : data.Points[0].Price, low = data.Points.Min(p => p.Price), high = data.Points.Max(p => p.Price), span = Math.Max(high - low, Math.Max(0.001m, b * 0.0001m));
+            decimal baseline = data.PrevClose > 0 ? data.PrevClose : data.Points[0].Price, low = data.Points.Min(p => p.Price), high = data.Points.Max(p => p.Price), span = Math.Max(high - low, Math.Max(0.001m, baseline * 0.0001m));
             Rectangle plot = new Rectangle(rect.Left + 2, rect.Top + 2, rect.Width - 4, rect.Height - 4);
             var points = data.Points.Select((p, i) => new PointF(plot.Left + plot.Width * i / (float)(data.Points.Count - 1), plot.Bottom - (float)((p.Price - low) / span) * plot.Height)).ToArray();
             // The colour compares the last price with the baseline: level or up uses the rise
             // colour, below uses the fall colour.
-            Color color = data.Points.Last().Price >= b ? GetSettingColor(_settings.previewRiseColor, DesktopTheme.Rise) : GetSettingColor(_settings.previewFallColor, DesktopTheme.Fall);
+            Color color = data.Points.Last().Price >= baseline ? GetSettingColor(_settings.previewRiseColor, DesktopTheme.Rise) : GetSettingColor(_settings.previewFallColor, DesktopTheme.Fall);
             using (System.Drawing.Drawing2D.GraphicsPath area = new System.Drawing.Drawing2D.GraphicsPath())
             {
                 area.AddLines(points);
