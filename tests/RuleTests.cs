@@ -13,7 +13,7 @@ using static AStockFloatWatch.Tests.Ui;
 
 namespace AStockFloatWatch.Tests
 {
-    /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+    /// <summary>The rules, branches and error paths that the features rest on.</summary>
     public class RuleTests
     {
         static RuleTests() { var server = World.Server; }

@@ -10,8 +10,8 @@ using static AStockFloatWatch.Tests.Ui;
 
 namespace AStockFloatWatch.Tests
 {
-    /// <summary>One test per job, through the program's own classes as the program joins them.</summary>
-    public class JobTests
+    /// <summary>One end-to-end test for each feature, through the program's own classes as the program joins them.</summary>
+    public class FeatureTests
     {
         private static AuthLocalState NewState() { var state = new AuthStore().LoadState(); state.token = null; return state; }
 
