@@ -294,4 +294,3 @@ void *SetWindowsHookEx(int id, void *callback, void *module, unsigned int thread
 int UnhookWindowsHookEx(void *hook) { (void)hook; return 1; }
 void *CallNextHookEx(void *hook, int code, void *w, void *l) { (void)hook; (void)code; (void)w; (void)l; return NULL; }
 int ReleaseCapture(void) { return 1; }
-
